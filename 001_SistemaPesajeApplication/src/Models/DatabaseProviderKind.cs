@@ -1,0 +1,10 @@
+namespace SistemaPesaje.Application.Models;
+
+/// <summary>
+/// Selects the database backend.
+/// </summary>
+public enum DatabaseProviderKind
+{
+    SqlServer,
+    Sqlite
+}
