@@ -22,7 +22,7 @@ public interface ISalidasRepository
     /// <summary>
     /// Null when there is no draft; the details are dynamic rows, so callers read fields by name.
     /// </summary>
-    Task<(int estacionId, List<dynamic> detalles)?> ObtenerUltimoBorradorAsync(
+    Task<(int BorradorId, List<dynamic> Detalle)?> ObtenerUltimoBorradorAsync(
         string folioLote,
         int estacionId,
         byte tipoSalida);

@@ -21,7 +21,7 @@ public interface ISalidasService
     /// <summary>
     /// Null means no draft; the detail rows are dynamic.
     /// </summary>
-    Task<(int estacionId, List<dynamic> detalles)?> ObtenerUltimoBorradorAsync(
+    Task<(int BorradorId, List<dynamic> Detalle)?> ObtenerUltimoBorradorAsync(
         string folioLote,
         int estacionId,
         byte tipoSalida);

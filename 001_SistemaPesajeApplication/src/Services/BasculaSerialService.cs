@@ -224,6 +224,12 @@ public sealed class BasculaSerialService : IBasculaService, IDisposable
             {
                 if (char.IsDigit(ch) || ch == '.')
                     sb.Append(ch);
+                else if (sb.Length == 1 && !char.IsDigit(sb[0]))
+                {
+                    // A sign with no digit right after it belongs to a label such as "IW-".
+                    started = false;
+                    sb.Clear();
+                }
                 else
                     break; // fin del primer número
             }
