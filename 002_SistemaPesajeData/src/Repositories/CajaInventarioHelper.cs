@@ -165,16 +165,16 @@ internal static class CajaInventarioHelper
                 continue;
             }
 
-            // Grower-category crates are not tracked while away. Note that SalidaEntrega adds
-            // stock here in the replay, while RegistrarSalidaEntregaAsync removes it.
+            // Grower-category crates are not tracked while away: SalidaEntrega removes them from
+            // stock and total here in the replay, as RegistrarSalidaEntregaAsync does.
             switch (mov.TipoMovimiento)
             {
                 case "EntradaReciba":
                 case "EntradaRetornoCliente":
-                case "SalidaEntrega":
                     state.StockBodega += cantidad;
                     state.InventarioTotal += cantidad;
                     break;
+                case "SalidaEntrega":
                 case "SalidaEmbarque":
                     state.StockBodega = Math.Max(0, state.StockBodega - cantidad);
                     state.InventarioTotal = Math.Max(0, state.InventarioTotal - cantidad);

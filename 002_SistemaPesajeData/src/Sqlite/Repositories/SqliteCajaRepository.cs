@@ -71,7 +71,7 @@ WHERE CajaId = @CajaId;", caja);
         /// <summary>
         /// A null cajaId becomes 0, which the WHERE treats as all crates. Global totals ignore the
         /// supplier; only the Proveedor columns filter by it, so an empty code yields zero for
-        /// those.
+        /// those. A client return is left out of the supplier's entries, as on SQL Server.
         /// </summary>
         public async Task<CajaStockResumen> ObtenerResumenStockAsync(string codigoProveedor, int? cajaId)
         {
@@ -81,7 +81,7 @@ WHERE CajaId = @CajaId;", caja);
     @CodigoProveedor AS CodigoProveedor,
     COALESCE(SUM(CASE WHEN TipoMovimiento IN ('EntradaReciba', 'EntradaRetornoCliente') THEN Cantidad ELSE 0 END), 0) AS EntradasGlobales,
     COALESCE(SUM(CASE WHEN TipoMovimiento IN ('SalidaEntrega', 'SalidaEmbarque') THEN Cantidad ELSE 0 END), 0) AS SalidasGlobales,
-    COALESCE(SUM(CASE WHEN CodigoProveedor = @CodigoProveedor AND TipoMovimiento IN ('EntradaReciba', 'EntradaRetornoCliente') THEN Cantidad ELSE 0 END), 0) AS EntradasProveedor,
+    COALESCE(SUM(CASE WHEN CodigoProveedor = @CodigoProveedor AND TipoMovimiento = 'EntradaReciba' THEN Cantidad ELSE 0 END), 0) AS EntradasProveedor,
     COALESCE(SUM(CASE WHEN CodigoProveedor = @CodigoProveedor AND TipoMovimiento IN ('SalidaEntrega', 'SalidaEmbarque') THEN Cantidad ELSE 0 END), 0) AS SalidasProveedor
 FROM CajaMovimientos
 WHERE (@CajaId = 0 OR CajaId = @CajaId);";
@@ -92,6 +92,7 @@ WHERE (@CajaId = 0 OR CajaId = @CajaId);";
 
         /// <summary>
         /// Empty supplier code or null cajaId disables that filter; newest first by MovimientoId.
+        /// The "__SIN_PROVEEDOR__" code selects the movements with no supplier.
         /// </summary>
         public async Task<IEnumerable<CajaMovimiento>> ObtenerMovimientosAsync(string codigoProveedor, int? cajaId, int top = 200)
         {
@@ -99,24 +100,26 @@ WHERE (@CajaId = 0 OR CajaId = @CajaId);";
             const string sql = @"SELECT MovimientoId, FechaMovimiento, CodigoProveedor, NombreProveedor, ClaveCliente, NombreCliente,
        CajaId, CajaNombre, CajaTamanoKg, CategoriaCaja, TipoMovimiento, Cantidad, FolioLote, EstacionId, Observaciones
 FROM CajaMovimientos
-WHERE (@CodigoProveedor = '' OR CodigoProveedor = @CodigoProveedor)
+WHERE (@CodigoProveedor = '' OR CodigoProveedor = @CodigoProveedor OR (@CodigoProveedor = @FiltroSinProveedor AND CodigoProveedor = ''))
   AND (@CajaId = 0 OR CajaId = @CajaId)
 ORDER BY MovimientoId DESC
 LIMIT @Top;";
             // Top is clamped to at least 1; zero or negative would otherwise return nothing.
-            return await cn.QueryAsync<CajaMovimiento>(sql, new { CodigoProveedor = (codigoProveedor ?? "").Trim(), CajaId = cajaId ?? 0, Top = Math.Max(1, top) });
+            return await cn.QueryAsync<CajaMovimiento>(sql, new { CodigoProveedor = (codigoProveedor ?? "").Trim(), CajaId = cajaId ?? 0, Top = Math.Max(1, top), FiltroSinProveedor = "__SIN_PROVEEDOR__" });
         }
 
         /// <summary>
-        /// The number is the count of folios starting with the prefix plus one, e.g. 12 matching
-        /// rows give "CE00013". Two callers asking before either inserts get the same folio.
+        /// The number is the highest numeric suffix of the folios starting with the prefix plus
+        /// one, e.g. "CE00007" and "CE00012" give "CE00013". Two callers asking before either
+        /// inserts get the same folio.
         /// </summary>
         public async Task<string> ObtenerSiguienteFolioEntregaAsync(string prefijo = "CE")
         {
             using var cn = _factory.Create();
             // The LIKE pattern uses the trimmed prefix, but the returned folio uses it untrimmed;
-            // a null prefix counts "CE" yet returns only the digits.
-            var total = await cn.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM CajaMovimientos WHERE FolioLote LIKE @Pattern;", new { Pattern = $"{(prefijo ?? "CE").Trim()}%" });
+            // a null prefix reads "CE" yet returns only the digits. The suffix starts right after
+            // the prefix, at the position of the pattern's '%'.
+            var total = await cn.ExecuteScalarAsync<int>("SELECT COALESCE(MAX(CAST(SUBSTR(FolioLote, LENGTH(@Pattern)) AS INTEGER)), 0) FROM CajaMovimientos WHERE FolioLote LIKE @Pattern;", new { Pattern = $"{(prefijo ?? "CE").Trim()}%" });
             // The 00000 format pads to five digits; above 99999 it simply grows wider.
             return $"{prefijo}{total + 1:00000}";
         }
@@ -171,7 +174,7 @@ LIMIT @Top;";
     CodigoProveedor,
     NombreProveedor AS ProveedorNombre,
     CajaNombre,
-    CategoriaCaja,
+    CASE WHEN COALESCE(NULLIF(CategoriaCaja, ''), 'Propia') = 'Propia' THEN 'Obvato' ELSE 'Proveedor' END AS CategoriaCaja,
     Cantidad AS CajasEntregadas,
     0 AS InventarioConProveedor,
     Observaciones

@@ -197,7 +197,7 @@ WHERE b.FolioLote = @FolioLote AND b.EstacionId = @EstacionId AND b.TipoSalida =
         // The left joins let a lot with no final pallets still return a header with zero totals;
         // null comes back only when the lot itself does not exist.
         var cab = await cn.QuerySingleOrDefaultAsync<dynamic>(
-            @"SELECT l.FolioLote, l.CodigoProveedor, COALESCE(e.Nombre, '') AS EstacionNombre,
+            @"SELECT l.FolioLote, l.CodigoProveedor, COALESCE(MAX(e.Nombre), '') AS EstacionNombre,
        @TipoSalida AS TipoSalida,
        COALESCE(SUM(s.PesoKg), 0) AS KgSalida,
        COALESCE(SUM(s.TaraKg), 0) AS TaraKgTotal,
@@ -206,7 +206,7 @@ FROM Lotes l
 LEFT JOIN SalidasDetalle s ON s.FolioLote = l.FolioLote AND s.TipoSalida = @TipoSalida
 LEFT JOIN Estaciones e ON e.EstacionId = s.EstacionId
 WHERE l.FolioLote = @FolioLote
-GROUP BY l.FolioLote, l.CodigoProveedor, e.Nombre;",
+GROUP BY l.FolioLote, l.CodigoProveedor;",
             new { FolioLote = (folioLote ?? "").Trim(), TipoSalida = tipoSalida });
 
         if (cab == null) {

@@ -22,7 +22,8 @@ public sealed class SqliteTaraRepository : ITaraRepository
 
     /// <summary>
     /// A null type is treated as empty, and the type is trimmed so stray spaces in the caller's
-    /// value still match stored rows.
+    /// value still match stored rows. Boxes live in the Cajas catalog here, so type 'Caja' also
+    /// lists the active boxes, with their CajaId as TaraId.
     /// </summary>
     public async Task<IEnumerable<TaraCatalogo>> ObtenerActivasPorTipoAsync(string tipoTara)
     {
@@ -31,8 +32,12 @@ public sealed class SqliteTaraRepository : ITaraRepository
             SELECT TaraId, TipoTara, Nombre, PesoKg, Activa, FechaRegistro
             FROM Taras
             WHERE Activa = 1 AND TipoTara = @TipoTara
+            UNION ALL
+            SELECT CajaId, @TipoTara, Nombre, PesoKg, Activa, FechaRegistro
+            FROM Cajas
+            WHERE Activa = 1 AND @TipoTara = @TipoCaja
             ORDER BY Nombre;
-            """, new { TipoTara = (tipoTara ?? "").Trim() });
+            """, new { TipoTara = (tipoTara ?? "").Trim(), TipoCaja = "Caja" });
     }
 
     public async Task InsertarAsync(TaraCatalogo tara)
