@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using SistemaPesaje.UI.Configuration;
-using SistemaPesaje.UI.Dialogs;
 using SistemaPesaje.UI.Helpers;
 using SistemaPesaje.ViewModels.Embarques;
 
@@ -38,7 +37,7 @@ namespace SistemaPesaje.UI.Views
                 tarasRepo,
                 clienteRepo,
                 estacionId,
-                canCapture: () => App.LicenseStatus.CanCapture);
+                puedeCapturar: () => App.LicenseStatus.CanCapture);
 
             vm.Notificar += msg => MessageBox.Show(msg, "Embarques", MessageBoxButton.OK, MessageBoxImage.Information);
             // With no scale connected, an automatic weight request sets the weight to 0.

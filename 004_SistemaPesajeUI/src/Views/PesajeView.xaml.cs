@@ -11,7 +11,6 @@ using SistemaPesaje.Application.Services;
 using SistemaPesaje.Application.Reports.Dtos;
 using SistemaPesaje.UI.Configuration;
 using SistemaPesaje.ViewModels.Pesaje;
-using SistemaPesaje.ViewModels.Reimpresion;
 using System.IO.Ports;
 using SistemaPesaje.UI.Context;
 
