@@ -3,7 +3,6 @@ using Microsoft.Data.SqlClient;
 using System.Data;
 using SistemaPesaje.Application.Interfaces;
 using SistemaPesaje.Domain.Entities;
-using SistemaPesaje.Data.Infrastructure;
 
 namespace SistemaPesaje.Data.Repositories;
 
@@ -25,7 +24,7 @@ public sealed partial class PesajeRepository : IPesajeRepository
         int    cajas,
         decimal tarimaKg,
         int    cajaId,
-        IEnumerable<PesajeDetalleCaja> cajasDetalle)
+        IEnumerable<PesajeDetalleCaja>? cajasDetalle)
     {
         using var conn = _factory.Create();
         await conn.OpenAsync();

@@ -33,32 +33,32 @@ public sealed partial class PesajeRepository : IPesajeRepository
         var rows = (await grid.ReadAsync<dynamic>()).ToList();
 
         // Read before the box query, which filters supplier stock by this code.
-        var proveedor = SafeStr(head.CodigoProveedor);
+        var proveedor = SafeStr(head, "CodigoProveedor");
 
-        decimal kgNetos = SafeDec(head.KgTotales);
+        decimal kgNetos = SafeDec(head, "KgTotales");
         // A header total of zero or less is treated as missing and rebuilt from the pallets, so a
         // header that really is zero still gets the pallet sum.
         if (kgNetos <= 0)
         {
             kgNetos = 0;
             foreach (var x in rows)
-                kgNetos += SafeDec(x.PesoKg);
+                kgNetos += SafeDec(x, "PesoKg");
         }
 
-        decimal taraKgTotal = SafeDec(head.TaraKgTotal);
+        decimal taraKgTotal = SafeDec(head, "TaraKgTotal");
         if (taraKgTotal <= 0)
         {
             taraKgTotal = 0;
             foreach (var x in rows)
-                taraKgTotal += SafeDec(x.TaraKg);
+                taraKgTotal += SafeDec(x, "TaraKg");
         }
 
-        int cajasTotal = SafeInt(head.CajasTotal);
+        int cajasTotal = SafeInt(head, "CajasTotal");
         if (cajasTotal <= 0)
         {
             cajasTotal = 0;
             foreach (var x in rows)
-                cajasTotal += SafeInt(x.Cajas);
+                cajasTotal += SafeInt(x, "Cajas");
         }
 
         // Runs before the box query, which reads the box tables and category column.
@@ -119,9 +119,9 @@ ORDER BY t.Nombre, t.TamanoKg;";
 
         var ticket = new PesajeTicketDto
         {
-            Lote = SafeStr(head.FolioLote),
+            Lote = SafeStr(head, "FolioLote"),
             ProveedorCodigo = proveedor,
-            Estacion = SafeStr(head.EstacionNombre),
+            Estacion = SafeStr(head, "EstacionNombre"),
             KgNetos = kgNetos,
             TaraKgTotal = taraKgTotal,
             CajasTotal = cajasTotal,
@@ -129,10 +129,10 @@ ORDER BY t.Nombre, t.TamanoKg;";
             Tarimas = rows.Count,
             Detalle = rows.Select(x => new PesajeTicketDetalleDto
             {
-                Pallet = SafeStr(x.Pallet),
-                KgNeto = SafeDec(x.PesoKg),
-                Cajas = SafeInt(x.Cajas),
-                TaraKg = SafeDec(x.TaraKg)
+                Pallet = SafeStr(x, "Pallet"),
+                KgNeto = SafeDec(x, "PesoKg"),
+                Cajas = SafeInt(x, "Cajas"),
+                TaraKg = SafeDec(x, "TaraKg")
             }).ToList(),
             CajasInventario = inventarioCajas
         };

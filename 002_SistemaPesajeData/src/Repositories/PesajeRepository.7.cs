@@ -1,11 +1,8 @@
 using System.Text.Json;
 using System.Data;
 using Dapper;
-using SistemaPesaje.Application.Common;
-using SistemaPesaje.Application.Helpers;
 using SistemaPesaje.Application.Interfaces;
 using SistemaPesaje.Application.Reports.Dtos;
-using SistemaPesaje.Data.Dapper;
 using SistemaPesaje.Domain.Entities;
 
 namespace SistemaPesaje.Data.Repositories;

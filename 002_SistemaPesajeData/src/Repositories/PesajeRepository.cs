@@ -56,129 +56,27 @@ public sealed partial class PesajeRepository : IPesajeRepository
     }
 
     /// <summary>
-    /// detalles is enumerated once per Sum and once more for CajaId, so a lazy sequence is
-    /// evaluated six times.
+    /// Final save of the lot: the fuller RegistrarPesajeAsync (note its estacionId, tipoMango
+    /// order) writes lot, pallets, kardex and received boxes in one transaction.
     /// </summary>
-    public async Task GuardarLoteAsync(string folioLote, string codigoProveedor, string tipoMango, int estacionId, IEnumerable<PesajeDetalle> detalles)
-    {
-        using var cn = _factory.Create();
-        await cn.OpenAsync();
-        using var tx = await cn.BeginTransactionAsync();
+    public Task GuardarLoteAsync(string folioLote, string codigoProveedor, string tipoMango, int estacionId, IEnumerable<PesajeDetalle> detalles)
+        => RegistrarPesajeAsync(folioLote, codigoProveedor, estacionId, tipoMango, detalles);
 
-        // Only the lot header is written, with totals summed over every detail row; an empty
-        // detail list stores zeros. The 'Estatus' value in the parameter object is not used
-        // because the SQL hardcodes 'Activo'.
-        await cn.ExecuteAsync(@"INSERT INTO dbo.Lotes (FolioLote, CodigoProveedor, TipoMango, EstacionId, PesoNetoKg, TaraKg, PesoBrutoKg, Cajas, TarimaKg, Estatus, CajaId)
-              VALUES (@FolioLote, @CodigoProveedor, @TipoMango, @EstacionId, @PesoNetoKg, @TaraKg, @PesoBrutoKg, @Cajas, @TarimaKg, 'Activo', @CajaId);",
-            new
-            {
-                FolioLote = folioLote,
-                CodigoProveedor = codigoProveedor,
-                TipoMango = tipoMango,
-                EstacionId = estacionId,
-                PesoNetoKg = detalles.Sum(x => x.PesoNetoKg),
-                TaraKg = detalles.Sum(x => x.TaraKg),
-                PesoBrutoKg = detalles.Sum(x => x.PesoBrutoKg),
-                Cajas = detalles.Sum(x => x.Cajas),
-                TarimaKg = detalles.Sum(x => x.TarimaKg),
-                Estatus = "Activo",
-                CajaId = detalles.FirstOrDefault()?.CajaId ?? 1
-            },
-            transaction: tx);
-
-        await tx.CommitAsync();
-    }
-
-    public async Task GuardarBorradorAsync(string folioLote, string codigoProveedor, string tipoMango, int estacionId, string pallet, decimal pesoNetoKg, decimal taraKg, decimal pesoBrutoKg, int cajas, decimal tarimaKg, int cajaId, IEnumerable<PesajeDetalleCaja>? cajasDetalle = null)
-    {
-        using var cn = _factory.Create();
-        // A draft is keyed by folio, station and pallet, with two NULL pallets treated as equal; a
-        // repeat save updates the weights but keeps the original supplier, mango type and status.
-        await cn.ExecuteAsync(@"MERGE dbo.PesajeBorradorLote AS t
-USING (VALUES (@FolioLote, @CodigoProveedor, @TipoMango, @EstacionId, @Pallet, @PesoNetoKg, @TaraKg, @PesoBrutoKg, @Cajas, @TarimaKg, @CajaId, @CajasDetalle)) AS s
-(FolioLote, CodigoProveedor, TipoMango, EstacionId, Pallet, PesoNetoKg, TaraKg, PesoBrutoKg, Cajas, TarimaKg, CajaId, CajasDetalle)
-ON t.FolioLote = s.FolioLote AND t.EstacionId = s.EstacionId AND (t.Pallet = s.Pallet OR (t.Pallet IS NULL AND s.Pallet IS NULL))
-WHEN MATCHED THEN UPDATE SET
-    PesoNetoKg = s.PesoNetoKg, TaraKg = s.TaraKg, PesoBrutoKg = s.PesoBrutoKg, Cajas = s.Cajas, TarimaKg = s.TarimaKg, CajaId = s.CajaId, CajasDetalle = s.CajasDetalle, UpdatedAt = SYSUTCDATETIME()
-WHEN NOT MATCHED THEN INSERT (FolioLote, CodigoProveedor, TipoMango, EstacionId, Pallet, PesoNetoKg, TaraKg, PesoBrutoKg, Cajas, TarimaKg, Estatus, CajaId, CajasDetalle)
-VALUES (s.FolioLote, s.CodigoProveedor, s.TipoMango, s.EstacionId, s.Pallet, s.PesoNetoKg, s.TaraKg, s.PesoBrutoKg, s.Cajas, s.TarimaKg, 'Pendiente', s.CajaId, s.CajasDetalle);",
-            new
-            {
-                FolioLote = folioLote,
-                CodigoProveedor = codigoProveedor,
-                TipoMango = tipoMango,
-                EstacionId = estacionId,
-                Pallet = pallet,
-                PesoNetoKg = pesoNetoKg,
-                TaraKg = taraKg,
-                PesoBrutoKg = pesoBrutoKg,
-                Cajas = cajas,
-                TarimaKg = tarimaKg,
-                CajaId = cajaId,
-                CajasDetalle = cajasDetalle != null ? System.Text.Json.JsonSerializer.Serialize(cajasDetalle) : null
-            });
-    }
+    public Task GuardarBorradorAsync(string folioLote, string codigoProveedor, string tipoMango, int estacionId, string pallet, decimal pesoNetoKg, decimal taraKg, decimal pesoBrutoKg, int cajas, decimal tarimaKg, int cajaId, IEnumerable<PesajeDetalleCaja>? cajasDetalle = null)
+        => SaveDraftDetailsAsync(folioLote, codigoProveedor, estacionId, tipoMango, pallet, pesoNetoKg, taraKg, pesoBrutoKg, cajas, tarimaKg, cajaId, cajasDetalle);
 
     /// <summary>
     /// When a station has several pending drafts, the most recently updated one is returned; null
     /// means the station has nothing pending.
     /// </summary>
-    public async Task<PesajeBorradorDto?> ObtenerUltimoBorradorAsync(int estacionId)
-    {
-        using var cn = _factory.Create();
-        var fila = await cn.QueryFirstOrDefaultAsync<PesajeBorradorDto>(@"SELECT FolioLote, CodigoProveedor, TipoMango, EstacionId, Pallet, PesoNetoKg, TaraKg, PesoBrutoKg, Cajas, TarimaKg, CajaId, CajasDetalle AS CajasJson
-              FROM dbo.PesajeBorradorLote
-              WHERE EstacionId = @EstacionId AND Estatus = 'Pendiente'
-              ORDER BY UpdatedAt DESC;", new { EstacionId = estacionId });
-        return fila;
-    }
+    public Task<PesajeBorradorDto?> ObtenerUltimoBorradorAsync(int estacionId)
+        => GetUltimoBorradorPorEstacionAsync(estacionId);
 
-    /// <summary>
-    /// Removes every draft row for the folio at this station, whatever its pallet or status.
-    /// </summary>
-    public async Task BorrarBorradorAsync(string folioLote, int estacionId)
-    {
-        using var cn = _factory.Create();
-        await cn.ExecuteAsync(@"DELETE FROM dbo.PesajeBorradorLote WHERE FolioLote = @FolioLote AND EstacionId = @EstacionId;",
-            new { FolioLote = folioLote, EstacionId = estacionId });
-    }
+    public Task BorrarBorradorDetalleAsync(string folioLote, int estacionId, string pallet)
+        => BorrarBorradoresPorPalletAsync(folioLote, estacionId, pallet);
 
-    public async Task BorrarBorradorDetalleAsync(string folioLote, int estacionId, string? pallet)
-    {
-        using var cn = _factory.Create();
-        // With '=' on Pallet, a null pallet matches no row, so drafts saved without a pallet are
-        // not removed here.
-        await cn.ExecuteAsync(@"DELETE FROM dbo.PesajeBorradorLote WHERE FolioLote = @FolioLote AND EstacionId = @EstacionId AND Pallet = @Pallet;",
-            new { FolioLote = folioLote, EstacionId = estacionId, Pallet = pallet });
-    }
-
-    public async Task<PesajeTicketDto?> ObtenerTicketAsync(string folioLote)
-    {
-        const string sql = @"SELECT
-    l.FolioLote             AS FolioLote,
-    l.EstacionId             AS EstacionId,
-    p.Codigo                 AS CodigoProveedor,
-    p.Nombre                 AS ProveedorNombre,
-    l.TipoMango              AS TipoMango,
-    l.CajaId                 AS CajaId,
-    cc.Nombre                AS Caja,
-    l.Cajas                  AS Cajas,
-    l.Estatus                AS Estatus,
-    l.PesoBrutoKg            AS PesoBrutoKg,
-    l.PesoNetoKg             AS PesoNetoKg,
-    l.TaraKg                 AS TaraKg,
-    l.FechaCreacion          AS FechaCreacion
-FROM dbo.Lotes l
-INNER JOIN dbo.Proveedores p  ON p.Codigo  = l.CodigoProveedor
-LEFT  JOIN dbo.CajasConfig cc ON cc.CajaId = l.CajaId
-WHERE l.FolioLote = @FolioLote;";
-
-        using var cn = _factory.Create();
-        // The INNER JOIN means a lot whose supplier code has no Proveedores row returns null, just
-        // like an unknown folio; a missing box configuration only leaves Caja null.
-        return await cn.QuerySingleOrDefaultAsync<PesajeTicketDto>(
-            new CommandDefinition(sql, new { FolioLote = folioLote }));
-    }
+    public Task<PesajeTicketDto?> ObtenerTicketAsync(string folioLote)
+        => GetTicketByLoteAsync(folioLote);
 
     public async Task<List<CausaBorradoDto>> ObtenerCausasBorradoAsync()
     {

@@ -83,7 +83,7 @@ public sealed class SalidasRepository : ISalidasRepository
         }
     }
 
-    public async Task<(int borradorId, List<dynamic> detalle)?> ObtenerUltimoBorradorAsync(
+    public async Task<(int BorradorId, List<dynamic> Detalle)?> ObtenerUltimoBorradorAsync(
      string folioLote,
      int estacionId,
      byte tipoSalida)

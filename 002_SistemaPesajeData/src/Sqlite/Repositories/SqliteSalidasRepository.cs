@@ -39,7 +39,7 @@ VALUES (@BorradorId, @Pallet, @PesoNetoKg, @TaraKg, @PesoBrutoKg, @Cajas, @Tarim
     }
 
     /// <inheritdoc />
-    public async Task<(int borradorId, List<dynamic> registros)?> ObtenerUltimoBorradorAsync(string folioLote, int estacionId, byte tipoSalida)
+    public async Task<(int BorradorId, List<dynamic> Detalle)?> ObtenerUltimoBorradorAsync(string folioLote, int estacionId, byte tipoSalida)
     {
         using var cn = _factory.Create();
         // When several drafts match, the newest by date wins, with the higher id breaking ties.
