@@ -186,7 +186,7 @@ LIMIT 1;";
         /// Crate name, size and category are copied into the movement so later catalog edits do not
         /// alter history.
         /// </summary>
-        private static Task InsertarMovimientoAsync(
+        internal static Task InsertarMovimientoAsync(
             Microsoft.Data.Sqlite.SqliteConnection cn,
             Microsoft.Data.Sqlite.SqliteTransaction tx,
             string folio,

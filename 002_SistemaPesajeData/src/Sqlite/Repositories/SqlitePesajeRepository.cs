@@ -78,6 +78,8 @@ VALUES (@FolioLote, @CodigoProveedor, @EstacionId, @TipoMango, @KgTotales, 'Cerr
                 KgTotales = kgTotales
             }, transaction: tx);
 
+        var entradasPorCaja = new Dictionary<int, int>();
+
         foreach (var d in lista)
         {
             // Box lines with no box id or a zero or negative quantity are dropped here and never
@@ -128,6 +130,21 @@ VALUES (@FolioLote, @Pallet, @CajaId, @Cantidad);",
                         Cantidad = c.Cantidad
                     }, transaction: tx);
             }
+
+            // Received boxes are summed per box type over all pallets, as the SQL Server save
+            // does; a pallet without box lines counts its own box type and count.
+            if (cajasDetalle.Count == 0 && cajaIdPrincipal > 0 && cantidadCajasTotal > 0)
+                entradasPorCaja[cajaIdPrincipal] = entradasPorCaja.GetValueOrDefault(cajaIdPrincipal) + cantidadCajasTotal;
+            foreach (var c in cajasDetalle)
+                entradasPorCaja[c.CajaId] = entradasPorCaja.GetValueOrDefault(c.CajaId) + c.Cantidad;
+        }
+
+        // One 'EntradaReciba' movement per box type, which the supplier's box stock counts.
+        var proveedor = await cn.QuerySingleOrDefaultAsync<Proveedor>("SELECT CodigoProveedor, NombreCompleto FROM Proveedores WHERE CodigoProveedor = @CodigoProveedor;", new { CodigoProveedor = codigoProveedor }, tx);
+        foreach (var entry in entradasPorCaja)
+        {
+            var caja = await cn.QuerySingleOrDefaultAsync<CajaCatalogo>("SELECT CajaId, Nombre, TamanoKg, PesoKg, CategoriaCaja, Activa, FechaRegistro FROM Cajas WHERE CajaId = @CajaId;", new { CajaId = entry.Key }, tx);
+            await SqliteCajaRepository.InsertarMovimientoAsync(cn, tx, folioLote ?? "", codigoProveedor, proveedor?.NombreCompleto ?? "", "", "", caja, "EntradaReciba", entry.Value, estacionId, "Entrada automática por reciba.");
         }
 
         tx.Commit();
