@@ -179,7 +179,7 @@ END;";
     /// <summary>
     /// A null or blank prefix falls back to the default, and surrounding spaces are removed.
     /// </summary>
-    private static string NormalizarPrefijo(string? prefijo, string predeterminado)
+    internal static string NormalizarPrefijo(string? prefijo, string predeterminado)
     {
         var valor = (prefijo ?? "").Trim();
         return string.IsNullOrWhiteSpace(valor) ? predeterminado : valor;
@@ -192,7 +192,7 @@ END;";
     /// Returns one more than the highest number that follows the prefix. For prefix "L" with
     /// "L007", "L12" and "LX", the result is 13. An empty list, or no matching values, gives 1.
     /// </summary>
-    private static int ObtenerSiguienteConsecutivo(IEnumerable<string> valores, string prefijo)
+    internal static int ObtenerSiguienteConsecutivo(IEnumerable<string> valores, string prefijo)
     {
         var maximo = 0;
 

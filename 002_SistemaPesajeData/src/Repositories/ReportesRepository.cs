@@ -1193,7 +1193,7 @@ END;";
         await cn.ExecuteAsync(sql);
     }
 
-    private static async Task EnsureCatalogosCajasAsync(System.Data.Common.DbConnection cn)
+    internal static async Task EnsureCatalogosCajasAsync(System.Data.Common.DbConnection cn)
     {
         await EnsureCatalogosEmbarquesAsync(cn);
 
