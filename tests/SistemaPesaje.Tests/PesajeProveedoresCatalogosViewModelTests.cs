@@ -1,4 +1,5 @@
 using System.Windows.Input;
+using ClosedXML.Excel;
 using SistemaPesaje.Application.Reports.Dtos;
 using SistemaPesaje.Application.Services;
 using SistemaPesaje.Data.Sqlite.Repositories;
@@ -6,6 +7,7 @@ using SistemaPesaje.Domain.Entities;
 using SistemaPesaje.ViewModels.Base;
 using SistemaPesaje.ViewModels.Pesaje;
 using SistemaPesaje.ViewModels.Proveedores;
+using SistemaPesaje.ViewModels.Reportes;
 using SistemaPesaje.ViewModels.Taras;
 using Xunit;
 
@@ -197,5 +199,30 @@ public class PesajeProveedoresCatalogosViewModelTests
         c.Seleccionar(c.BuscarActivo()!);
         Pulsar(c.Eliminar);
         await Hasta(() => c.BuscarActivo() == null);
+    }
+
+    [Fact]
+    public async Task Reportes_ExportarExcelProveedor_EscribeResumenYUnaHojaPorLista()
+    {
+        var f = await DemoDatabase.CreateAsync();
+        await new SqliteProveedorRepository(f).InsertarAsync(new Proveedor { CodigoProveedor = "P001", NombreCompleto = "Juan Perez" });
+        await new PesajeService(new SqlitePesajeRepository(f)).GuardarLoteAsync("LT00001", "P001", "Ataulfo", 1,
+            [new PesajeDetalle { Pallet = "P1", PesoKg = 500m, CajaId = 1, Cajas = 25 }]);
+        var vm = new ReportesViewModel(new SqliteReportesRepository(f)) { Desde = DateTime.Today.AddDays(-1), Hasta = DateTime.Today.AddDays(1) };
+        Pulsar(vm.ConsultarProveedorCommand);
+        await Hasta(() => vm.DetallePorLote.Count == 1);
+
+        var path = Path.Combine(Path.GetTempPath(), "SistemaPesajeTests", Guid.NewGuid().ToString("N") + ".xlsx");
+        await vm.ExportarExcelProveedorAsync(path);
+
+        using var wb = new XLWorkbook(path);
+        Assert.Equal(["Resumen", "Por proveedor", "Detalle por lote"], wb.Worksheets.Select(x => x.Name));
+        Assert.Equal("Reporte por proveedor", wb.Worksheet("Resumen").Cell(1, 1).GetString());
+        var lotes = wb.Worksheet("Detalle por lote");
+        Assert.Equal(2, lotes.LastRowUsed()!.RowNumber());
+        Assert.Equal(("Lote", "LT00001"), (lotes.Cell(1, 5).GetString(), lotes.Cell(2, 5).GetString()));
+
+        // The view shows the message of a failed export; here the folder would have to be the file.
+        await Assert.ThrowsAnyAsync<IOException>(() => vm.ExportarExcelProveedorAsync(Path.Combine(path, "x.xlsx")));
     }
 }
