@@ -17,18 +17,18 @@ public sealed class ReportesRepository : IReportesRepository
     /// Folio that marks shipment origins with no real lot; the SQL compares it after trimming and
     /// upper-casing, so it must stay upper case.
     /// </summary>
-    private const string LoteSalidaLibre = "SL";
+    internal const string LoteSalidaLibre = "SL";
     /// <summary>
     /// Shipment destinations matching this text case-insensitively count as dehydration instead of
     /// customer shipments.
     /// </summary>
-    private const string DestinoDeshidratacion = "Deshidratacion";
+    internal const string DestinoDeshidratacion = "Deshidratacion";
     /// <summary>
     /// Destination text excluded from customer lists and customer shipment totals, like the
     /// dehydration destination.
     /// </summary>
-    private const string DestinoMerma = "Merma";
-    private const string CodigoStockInicial = "STOCK-INICIAL";
+    internal const string DestinoMerma = "Merma";
+    internal const string CodigoStockInicial = "STOCK-INICIAL";
 
     private const string LotesBaseCte = @"
 WITH Recibas AS
@@ -1065,7 +1065,7 @@ private static (DateTime desde, DateTime hasta) BuildDashboardRange(int anio, Da
     return BuildYearRange(anio);
 }
 
-private static string? NormalizeFilter(string? value)
+internal static string? NormalizeFilter(string? value)
     {
         // Null, empty and blank filters all become NULL, which the SQL reads as "no filter"; other
         // values are trimmed.
