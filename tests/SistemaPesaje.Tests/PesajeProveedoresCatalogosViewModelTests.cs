@@ -22,7 +22,7 @@ public class PesajeProveedoresCatalogosViewModelTests
     /// <summary>
     /// The commands run async lambdas the caller cannot await, so the test waits for their effect.
     /// </summary>
-    private static async Task Hasta(Func<bool> condicion)
+    internal static async Task Hasta(Func<bool> condicion)
     {
         for (var i = 0; i < 200 && !condicion(); i++) await Task.Delay(25);
         Assert.True(condicion());
@@ -31,7 +31,7 @@ public class PesajeProveedoresCatalogosViewModelTests
     /// <summary>
     /// Like a button: the command runs only when it is enabled.
     /// </summary>
-    private static void Pulsar(ICommand comando)
+    internal static void Pulsar(ICommand comando)
     {
         Assert.True(comando.CanExecute(null));
         comando.Execute(null);
