@@ -69,6 +69,16 @@ public class SalidasEmbarquesCajasTests
         SalidasTicketDto? ticket = null;
         vm.Notificar += avisos.Add;
         vm.TicketGenerado += t => ticket = t;
+        // What the screen last read of the figures computed from Intermedia.
+        var anunciado = new Dictionary<string, object>();
+        vm.PropertyChanged += (_, e) =>
+        {
+            lock (anunciado)
+            {
+                if (e.PropertyName == nameof(vm.ExportacionKgTexto)) anunciado[e.PropertyName] = vm.ExportacionKgTexto;
+                if (e.PropertyName == nameof(vm.TotalIntermedia)) anunciado[e.PropertyName] = vm.TotalIntermedia;
+            }
+        };
         Assert.Equal([1.75m], vm.TiposCaja.Select(x => x.Kg));
 
         vm.FolioLote = "LT99999";
@@ -85,7 +95,12 @@ public class SalidasEmbarquesCajasTests
 
         Assert.Equal(("LT00001", "P002", (byte)1, 2, 220.5m, 30, 79.5m),
             (ticket!.Lote, ticket.ProveedorCodigo, ticket.TipoSalida, ticket.Tarimas, ticket.KgSalida, ticket.CajasTotal, ticket.TaraKgTotal));
-        await Hasta(() => vm.Rezaga1Guardada == 220.5m && vm.Intermedia.Count == 0);
+        await Hasta(() => vm.Rezaga1Guardada == 220.5m && vm.Intermedia.Count == 0 && avisos.Any(x => x.StartsWith("Rezaga 1 guardada")));
+        lock (anunciado)
+        {
+            Assert.Equal(vm.ExportacionKgTexto, anunciado[nameof(vm.ExportacionKgTexto)]);
+            Assert.Equal(vm.TotalIntermedia, anunciado[nameof(vm.TotalIntermedia)]);
+        }
     }
 
     [Fact]

@@ -67,7 +67,9 @@ public static class AppSettingsLoader
             Impresora = normalized.Impresora,
             Captura = normalized.Captura
         };
-        var json = JsonSerializer.Serialize(persisted, new JsonSerializerOptions { WriteIndented = true });
+        var node = JsonSerializer.SerializeToNode(persisted)!.AsObject();
+        node.Remove(nameof(AppSettings.License));
+        var json = node.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
 
         try
         {

@@ -447,6 +447,15 @@ public sealed class SalidasViewModel : ViewModelBase
 
         AgregarCommand = new RelayCommand(async () => await AgregarAsync(), PuedeAgregar);
         GuardarCommand = new RelayCommand(async () => await GuardarAsync(), PuedeGuardar);
+        // Every change to Intermedia moves the figures computed from it and the Guardar state.
+        Intermedia.CollectionChanged += (_, _) =>
+        {
+            OnPropertyChanged(nameof(TotalIntermedia));
+            OnPropertyChanged(nameof(ResumenSalida));
+            OnPropertyChanged(nameof(ExportacionEstimado));
+            OnPropertyChanged(nameof(ExportacionKgTexto));
+            GuardarCommand.RaiseCanExecuteChanged();
+        };
         ReimprimirCommand = new RelayCommand(
             () =>
             {
