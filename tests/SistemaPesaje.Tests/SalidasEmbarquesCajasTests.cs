@@ -123,7 +123,7 @@ public class SalidasEmbarquesCajasTests
         }
 
         Assert.DoesNotContain(avisos, x => x.StartsWith("Error"));
-        Assert.Equal((2, 220.5m, 30), (tickets[1].Tarimas, tickets[1].KgSalida, tickets[1].CajasTotal));
+        Assert.Equal((2, 220.5m, 30, "Bascula 2"), (tickets[1].Tarimas, tickets[1].KgSalida, tickets[1].CajasTotal, tickets[1].Estacion));
         var reimpreso = (await new SalidasService(new SqliteSalidasRepository(f)).ObtenerTicketAsync("LT00001", 1))!;
         Assert.Equal(["P1", "P2"], reimpreso.Detalle.Select(x => x.Pallet));
     }

@@ -489,11 +489,14 @@ VALUES
 
         /// <summary>
         /// Folios are unique across all movement types, not per type. The count runs inside the
-        /// caller's transaction.
+        /// caller's transaction, under an exclusive lock held until it ends, so two stations saving
+        /// the same folio at once check it one after the other.
         /// </summary>
         private static async Task ValidarFolioDisponibleAsync(SqlConnection cn, SqlTransaction tx, string folio)
         {
-            const string sql = @"SELECT COUNT(1)
+            const string sql = @"EXEC sp_getapplock @Resource = 'CajaMovimientos_Folio', @LockMode = 'Exclusive', @LockOwner = 'Transaction';
+
+SELECT COUNT(1)
 FROM dbo.CajaMovimientos
 WHERE FolioLote = @FolioLote;";
 

@@ -16,13 +16,14 @@ public sealed partial class PesajeRepository : IPesajeRepository
     public async Task<PesajeTicketDto?> GetTicketByLoteAsync(string folioLote, CancellationToken ct = default)
     {
         using var cn = (SqlConnection)_factory.Create();
-        await cn.OpenAsync();
+        await cn.OpenAsync(ct);
 
         const string sql = "dbo.sp_Ticket_ObtenerPorLote";
-        using var grid = await cn.QueryMultipleAsync(
+        using var grid = await cn.QueryMultipleAsync(new CommandDefinition(
             sql,
-            param: new { FolioLote = folioLote },
-            commandType: CommandType.StoredProcedure);
+            new { FolioLote = folioLote },
+            commandType: CommandType.StoredProcedure,
+            cancellationToken: ct));
 
         // 1) Cabecera
         var head = await grid.ReadSingleOrDefaultAsync<dynamic>();
@@ -112,9 +113,10 @@ ORDER BY t.Nombre, t.TamanoKg;";
         // Starting stock with the supplier is the supplier's current stock plus the boxes received
         // on this lot; boxes of category Proveedor always report 0. Example: 40 held plus 25
         // received gives 65.
-        var inventarioCajas = (await cn.QueryAsync<CajaTicketResumenDto>(
+        var inventarioCajas = (await cn.QueryAsync<CajaTicketResumenDto>(new CommandDefinition(
             sqlInvCajas,
-            new { FolioLote = folioLote, CodigoProveedor = proveedor })
+            new { FolioLote = folioLote, CodigoProveedor = proveedor },
+            cancellationToken: ct))
         ).ToList();
 
         var ticket = new PesajeTicketDto

@@ -194,17 +194,19 @@ WHERE b.FolioLote = @FolioLote AND b.EstacionId = @EstacionId AND b.TipoSalida =
     {
         using var cn = _factory.Create();
 
-        // The left joins let a lot with no final pallets still return a header with zero totals;
-        // null comes back only when the lot itself does not exist.
+        // The left join lets a lot with no final pallets still return a header with zero totals;
+        // null comes back only when the lot itself does not exist. The station shown is the one
+        // where the last pallet of that type was saved, as on SQL Server.
         var cab = await cn.QuerySingleOrDefaultAsync<dynamic>(
-            @"SELECT l.FolioLote, l.CodigoProveedor, COALESCE(MAX(e.Nombre), '') AS EstacionNombre,
+            @"SELECT l.FolioLote, l.CodigoProveedor,
+       COALESCE((SELECT e.Nombre FROM SalidasDetalle u INNER JOIN Estaciones e ON e.EstacionId = u.EstacionId
+                 WHERE u.FolioLote = l.FolioLote AND u.TipoSalida = @TipoSalida ORDER BY u.SalidaDetalleId DESC LIMIT 1), '') AS EstacionNombre,
        @TipoSalida AS TipoSalida,
        COALESCE(SUM(s.PesoKg), 0) AS KgSalida,
        COALESCE(SUM(s.TaraKg), 0) AS TaraKgTotal,
        COALESCE(SUM(s.Cajas), 0) AS CajasTotal
 FROM Lotes l
 LEFT JOIN SalidasDetalle s ON s.FolioLote = l.FolioLote AND s.TipoSalida = @TipoSalida
-LEFT JOIN Estaciones e ON e.EstacionId = s.EstacionId
 WHERE l.FolioLote = @FolioLote
 GROUP BY l.FolioLote, l.CodigoProveedor;",
             new { FolioLote = (folioLote ?? "").Trim(), TipoSalida = tipoSalida });
