@@ -1198,9 +1198,7 @@ END;";
         await EnsureCatalogosEmbarquesAsync(cn);
 
         // Existing crates are renamed to the exact spelling below before matching, so they are
-        // updated in place instead of being inserted a second time. The statements that read
-        // TamanoKg and CategoriaCaja run through EXEC, so they compile only after the ALTERs above
-        // have added those columns to an older Taras table.
+        // updated in place instead of being inserted a second time.
         const string sql = @"IF OBJECT_ID('dbo.Taras', 'U') IS NULL
 BEGIN
     CREATE TABLE dbo.Taras
@@ -1261,18 +1259,21 @@ IF COL_LENGTH('dbo.CajaMovimientos', 'TipoMovimiento') IS NOT NULL
 BEGIN
     ALTER TABLE dbo.CajaMovimientos
     ALTER COLUMN TipoMovimiento NVARCHAR(40) NOT NULL;
-END;
+END;";
 
-EXEC(N'
-UPDATE dbo.Taras
-SET CategoriaCaja = ''Propia''
-WHERE TipoTara = ''Caja''
-  AND COALESCE(NULLIF(CategoriaCaja, ''''), '''') = '''';
+        // SQL Server compiles a whole batch before running it, so the statements that read
+        // TamanoKg and CategoriaCaja go in a second batch, after the ALTERs above have added them.
+        await cn.ExecuteAsync(sql);
+
+        const string sqlCajasBase = @"UPDATE dbo.Taras
+SET CategoriaCaja = 'Propia'
+WHERE TipoTara = 'Caja'
+  AND COALESCE(NULLIF(CategoriaCaja, ''), '') = '';
 
 UPDATE dbo.Taras
-SET Nombre = ''Caja Chica Obvato''
-WHERE TipoTara = ''Caja''
-  AND Nombre = ''Caja chica Obvato'';
+SET Nombre = 'Caja Chica Obvato'
+WHERE TipoTara = 'Caja'
+  AND Nombre = 'Caja chica Obvato';
 
 DECLARE @CajasBase TABLE
 (
@@ -1284,10 +1285,10 @@ DECLARE @CajasBase TABLE
 
 INSERT INTO @CajasBase (Nombre, TamanoKg, PesoKg, CategoriaCaja)
 VALUES
-    (''Caja Chica Obvato'', 20, 1.500, ''Propia''),
-    (''Caja Grande Obvato'', 30, 2.000, ''Propia''),
-    (''Caja Chica Proveedor'', 20, 1.500, ''Proveedor''),
-    (''Caja Grande Proveedor'', 30, 2.000, ''Proveedor'');
+    ('Caja Chica Obvato', 20, 1.500, 'Propia'),
+    ('Caja Grande Obvato', 30, 2.000, 'Propia'),
+    ('Caja Chica Proveedor', 20, 1.500, 'Proveedor'),
+    ('Caja Grande Proveedor', 30, 2.000, 'Proveedor');
 
 UPDATE t
 SET TamanoKg = b.TamanoKg,
@@ -1297,30 +1298,29 @@ SET TamanoKg = b.TamanoKg,
 FROM dbo.Taras t
 INNER JOIN @CajasBase b
     ON b.Nombre = t.Nombre
-WHERE t.TipoTara = ''Caja'';
+WHERE t.TipoTara = 'Caja';
 
 INSERT INTO dbo.Taras (TipoTara, Nombre, TamanoKg, PesoKg, CategoriaCaja, Activa)
-SELECT ''Caja'', b.Nombre, b.TamanoKg, b.PesoKg, b.CategoriaCaja, 1
+SELECT 'Caja', b.Nombre, b.TamanoKg, b.PesoKg, b.CategoriaCaja, 1
 FROM @CajasBase b
 WHERE NOT EXISTS (
     SELECT 1
     FROM dbo.Taras t
-    WHERE t.TipoTara = ''Caja''
+    WHERE t.TipoTara = 'Caja'
       AND t.Nombre = b.Nombre
 );
 
 UPDATE t
 SET Activa = 0
 FROM dbo.Taras t
-WHERE t.TipoTara = ''Caja''
+WHERE t.TipoTara = 'Caja'
   AND NOT EXISTS (
       SELECT 1
       FROM @CajasBase b
       WHERE b.Nombre = t.Nombre
-  );
-');";
+  );";
 
-        await cn.ExecuteAsync(sql);
+        await cn.ExecuteAsync(sqlCajasBase);
 
         // Runs after the Taras rows exist, because the inventory is rebuilt for those crates.
         await CajaInventarioHelper.EnsureSchemaAsync(cn, null);
