@@ -217,23 +217,27 @@ namespace SistemaPesaje.UI.Views
                     Line("PALLET   KG NETO   CAJAS   TARA");
                     Line("----------------------------------------");
 
-                    // The first page holds fewer pallets because its header is longer. Each pallet
-                    // also takes extra lines for the pallet line, its origin lines and a blank
-                    // line, so the actual height varies.
+                    // The first page holds fewer detail lines because its header is longer. Each
+                    // pallet takes its pallet line, its origin lines and a blank line; a pallet
+                    // whose lines do not fit waits for the next page, unless the page has none yet.
                     int maxLineasPorPagina = pagina == 1 ? 14 : 17;
                     int escritasEnPagina = 0;
 
                     while (detalleIndex < detalle.Count && escritasEnPagina < maxLineasPorPagina)
                     {
-                        var d = detalle[detalleIndex++];
-                        escritasEnPagina++;
+                        var d = detalle[detalleIndex];
+                        var lineasOrigen = FormatearOrigenesTicket(d.LotesOrigenTexto).ToList();
+                        if (escritasEnPagina > 0 && escritasEnPagina + lineasOrigen.Count + 2 > maxLineasPorPagina)
+                            break;
+                        detalleIndex++;
+                        escritasEnPagina += lineasOrigen.Count + 2;
 
                         Line($"{(d.Pallet ?? ""),-6} {d.KgNeto,8:N1} {d.Cajas,6} {d.TaraKg,7:N1}");
 
                         var origenes = d.LotesOrigenTexto ?? "";
                         if (!string.IsNullOrWhiteSpace(origenes))
                         {
-                            foreach (var linea in FormatearOrigenesTicket(origenes))
+                            foreach (var linea in lineasOrigen)
                                 Line(linea);
                         }
 
@@ -533,9 +537,10 @@ namespace SistemaPesaje.UI.Views
                 var separador = corrido.Length == prefijo.Length ? "" : " ";
                 var candidato = corrido + separador + textoLote;
 
-                // A lot that would push the line past the limit starts a new indented line. A
-                // single lot longer than the limit is still emitted whole.
-                if (candidato.Length > maxPorLinea)
+                // A lot that would push the line past the limit starts a new indented line, unless
+                // the line holds only its prefix. A single lot longer than the limit is still
+                // emitted whole.
+                if (candidato.Length > maxPorLinea && corrido.Length > prefijo.Length)
                 {
                     yield return corrido;
                     prefijo = "     ";

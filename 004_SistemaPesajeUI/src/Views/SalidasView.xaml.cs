@@ -58,19 +58,30 @@ namespace SistemaPesaje.UI.Views
 
             vm.ReimpresionSolicitada += async key =>
             {
-                var (salidaId, etapa) = key;
-                var ticket = await salService.ObtenerTicketAsync(salidaId, etapa);
-                if (ticket == null)
+                try
                 {
-                    MessageBox.Show("No se encontró ticket para reimpresión.", "Reimprimir", MessageBoxButton.OK, MessageBoxImage.Warning);
-                    return;
-                }
-                // Stored tickets may lack a station name; the current station fills it only for
-                // this print.
-                if (string.IsNullOrWhiteSpace(ticket.Estacion))
-                    ticket.Estacion = SistemaPesaje.UI.Context.EstacionContext.Actual.Nombre;
+                    var (salidaId, etapa) = key;
+                    var ticket = await salService.ObtenerTicketAsync(salidaId, etapa);
+                    if (ticket == null)
+                    {
+                        MessageBox.Show("No se encontró ticket para reimpresión.", "Reimprimir", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        return;
+                    }
+                    // Stored tickets may lack a station name; the current station fills it only for
+                    // this print.
+                    if (string.IsNullOrWhiteSpace(ticket.Estacion))
+                        ticket.Estacion = SistemaPesaje.UI.Context.EstacionContext.Actual.Nombre;
 
-                ImprimirTicket(ticket, App.Settings.Impresora?.ReimpresionRezagaCopias ?? 1);
+                    ImprimirTicket(ticket, App.Settings.Impresora?.ReimpresionRezagaCopias ?? 1);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(
+                        "Error al reimprimir:\n" + ex.Message,
+                        "Reimprimir",
+                        MessageBoxButton.OK,
+                        MessageBoxImage.Error);
+                }
             };
 
             DataContext = vm;
