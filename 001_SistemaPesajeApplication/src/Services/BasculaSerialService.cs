@@ -60,9 +60,11 @@ public sealed class BasculaSerialService : IBasculaService, IDisposable
                 _port.Open();
 
                 _cts = new CancellationTokenSource();
-                // The port and token are passed in, so the loop keeps using this port even after
-                // Disconnect clears the fields.
-                _readerTask = Task.Run(() => ReaderLoop(_port, _cts.Token), _cts.Token);
+                // The port and token are copied here and passed in, so the loop keeps using this
+                // port even after Disconnect or a new Connect changes the fields.
+                var port = _port;
+                var token = _cts.Token;
+                _readerTask = Task.Run(() => ReaderLoop(port, token), token);
             }
 
             StatusChanged?.Invoke($"Conectado a {portName} @ {baudRate}");
