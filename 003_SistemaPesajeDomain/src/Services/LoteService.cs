@@ -27,7 +27,7 @@ public sealed class LoteService
         _consecutivo++;
 
         // Seven lots on 5 March 2024 would give "05032400007".
-        var fecha = DateTime.Now.ToString("ddMMyy");
+        var fecha = hoy.ToString("ddMMyy");
         return $"{fecha}{_consecutivo:00000}";
     }
 }
