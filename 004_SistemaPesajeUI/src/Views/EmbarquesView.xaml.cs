@@ -217,20 +217,21 @@ namespace SistemaPesaje.UI.Views
                     Line("PALLET   KG NETO   CAJAS   TARA");
                     Line("----------------------------------------");
 
-                    // The first page holds fewer detail lines because its header is longer. Each
-                    // pallet takes its pallet line, its origin lines and a blank line; a pallet
-                    // whose lines do not fit waits for the next page, unless the page has none yet.
+                    // The first page holds fewer pallets because its header is longer. Each pallet
+                    // also takes extra lines for the pallet line, its origin lines and a blank
+                    // line, so the actual height varies: a pallet whose lines would pass the bottom
+                    // margin waits for the next page, unless the page has none yet.
                     int maxLineasPorPagina = pagina == 1 ? 14 : 17;
                     int escritasEnPagina = 0;
 
                     while (detalleIndex < detalle.Count && escritasEnPagina < maxLineasPorPagina)
                     {
-                        var d = detalle[detalleIndex];
-                        var lineasOrigen = FormatearOrigenesTicket(d.LotesOrigenTexto).ToList();
-                        if (escritasEnPagina > 0 && escritasEnPagina + lineasOrigen.Count + 2 > maxLineasPorPagina)
+                        var lineasOrigen = FormatearOrigenesTicket(detalle[detalleIndex].LotesOrigenTexto).ToList();
+                        if (escritasEnPagina > 0 && y + (lineasOrigen.Count + 2) * line > e.MarginBounds.Bottom)
                             break;
-                        detalleIndex++;
-                        escritasEnPagina += lineasOrigen.Count + 2;
+
+                        var d = detalle[detalleIndex++];
+                        escritasEnPagina++;
 
                         Line($"{(d.Pallet ?? ""),-6} {d.KgNeto,8:N1} {d.Cajas,6} {d.TaraKg,7:N1}");
 
@@ -246,8 +247,9 @@ namespace SistemaPesaje.UI.Views
 
                     // Leaving pallets unprinted makes the printer raise another PrintPage. That
                     // page continues from detalleIndex with the short "(CONT.)" header, and the
-                    // signature block appears only on the last page.
-                    if (detalleIndex < detalle.Count)
+                    // signature block appears only on the last page; a signature block that would
+                    // pass the bottom margin also moves to a page of its own.
+                    if (detalleIndex < detalle.Count || (escritasEnPagina > 0 && y + 6 * line > e.MarginBounds.Bottom))
                     {
                         e.HasMorePages = true;
                         return;
