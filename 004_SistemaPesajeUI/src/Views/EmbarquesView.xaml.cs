@@ -219,12 +219,17 @@ namespace SistemaPesaje.UI.Views
 
                     // The first page holds fewer pallets because its header is longer. Each pallet
                     // also takes extra lines for the pallet line, its origin lines and a blank
-                    // line, so the actual height varies.
+                    // line, so the actual height varies: a pallet whose lines would pass the bottom
+                    // margin waits for the next page, unless the page has none yet.
                     int maxLineasPorPagina = pagina == 1 ? 14 : 17;
                     int escritasEnPagina = 0;
 
                     while (detalleIndex < detalle.Count && escritasEnPagina < maxLineasPorPagina)
                     {
+                        var lineasOrigen = FormatearOrigenesTicket(detalle[detalleIndex].LotesOrigenTexto).ToList();
+                        if (escritasEnPagina > 0 && y + (lineasOrigen.Count + 2) * line > e.MarginBounds.Bottom)
+                            break;
+
                         var d = detalle[detalleIndex++];
                         escritasEnPagina++;
 
@@ -233,7 +238,7 @@ namespace SistemaPesaje.UI.Views
                         var origenes = d.LotesOrigenTexto ?? "";
                         if (!string.IsNullOrWhiteSpace(origenes))
                         {
-                            foreach (var linea in FormatearOrigenesTicket(origenes))
+                            foreach (var linea in lineasOrigen)
                                 Line(linea);
                         }
 
@@ -242,8 +247,9 @@ namespace SistemaPesaje.UI.Views
 
                     // Leaving pallets unprinted makes the printer raise another PrintPage. That
                     // page continues from detalleIndex with the short "(CONT.)" header, and the
-                    // signature block appears only on the last page.
-                    if (detalleIndex < detalle.Count)
+                    // signature block appears only on the last page; a signature block that would
+                    // pass the bottom margin also moves to a page of its own.
+                    if (detalleIndex < detalle.Count || (escritasEnPagina > 0 && y + 6 * line > e.MarginBounds.Bottom))
                     {
                         e.HasMorePages = true;
                         return;
@@ -533,9 +539,10 @@ namespace SistemaPesaje.UI.Views
                 var separador = corrido.Length == prefijo.Length ? "" : " ";
                 var candidato = corrido + separador + textoLote;
 
-                // A lot that would push the line past the limit starts a new indented line. A
-                // single lot longer than the limit is still emitted whole.
-                if (candidato.Length > maxPorLinea)
+                // A lot that would push the line past the limit starts a new indented line, unless
+                // the line holds only its prefix. A single lot longer than the limit is still
+                // emitted whole.
+                if (candidato.Length > maxPorLinea && corrido.Length > prefijo.Length)
                 {
                     yield return corrido;
                     prefijo = "     ";
