@@ -1,7 +1,10 @@
+using System.Globalization;
 using System.Windows.Input;
 using ClosedXML.Excel;
+using Dapper;
 using SistemaPesaje.Application.Reports.Dtos;
 using SistemaPesaje.Application.Services;
+using SistemaPesaje.Data.Sqlite;
 using SistemaPesaje.Data.Sqlite.Repositories;
 using SistemaPesaje.Domain.Entities;
 using SistemaPesaje.ViewModels.Base;
@@ -41,7 +44,7 @@ public class PesajeProveedoresCatalogosViewModelTests
     /// Supplier P001 holds 30 demo boxes (CajaId 1, 1.75 kg) lent to it; the station is the demo
     /// one (1) with lot prefix "LT", as PesajeView creates the view model.
     /// </summary>
-    private static async Task<(PesajeViewModel Vm, PesajeService Servicio)> CrearPesajeAsync(Func<bool> puedeCapturar)
+    private static async Task<(PesajeViewModel Vm, PesajeService Servicio, SqliteConnectionFactory F)> CrearPesajeAsync(Func<bool> puedeCapturar)
     {
         var f = await DemoDatabase.CreateAsync();
         var proveedores = new SqliteProveedorRepository(f);
@@ -55,7 +58,7 @@ public class PesajeProveedoresCatalogosViewModelTests
                           && vm.TarimaSeleccionada != null && vm.TipoMangoSeleccionado == "Ataulfo");
         vm.LoteAutomatico = true;
         await Hasta(() => vm.Lote == "LT00001");
-        return (vm, servicio);
+        return (vm, servicio, f);
     }
 
     /// <summary>
@@ -74,7 +77,7 @@ public class PesajeProveedoresCatalogosViewModelTests
     [Fact]
     public async Task PesajeEntrada_DosTarimasUnaRetiradaConCausa_GuardaLoteYEmiteTicket()
     {
-        var (vm, servicio) = await CrearPesajeAsync(() => true);
+        var (vm, servicio, _) = await CrearPesajeAsync(() => true);
         PesajeTicketDto? ticket = null;
         vm.TicketGenerado += t => ticket = t;
 
@@ -104,7 +107,7 @@ public class PesajeProveedoresCatalogosViewModelTests
     public async Task PesajeEntrada_SinCanCapture_NoSeAgregaNiGuarda()
     {
         var puede = true;
-        var (vm, servicio) = await CrearPesajeAsync(() => puede);
+        var (vm, servicio, _) = await CrearPesajeAsync(() => puede);
         await CapturarAsync(vm, 40, 537.50m, 454m);
 
         puede = false;
@@ -113,6 +116,64 @@ public class PesajeProveedoresCatalogosViewModelTests
         Assert.False(vm.AgregarCommand.CanExecute(null));
         Assert.False(vm.GuardarCommand.CanExecute(null));
         Assert.Null(await servicio.ObtenerTicketAsync("LT00001"));
+    }
+
+    /// <summary>
+    /// Issue 20: a lot number typed by hand and changed after the first pallet leaves no draft of
+    /// the first number behind, so its pallets cannot be recovered and saved a second time.
+    /// </summary>
+    [Fact]
+    public async Task PesajeEntrada_LoteManualCambiadoTrasCapturar_NoDejaBorradorDelLoteAnterior()
+    {
+        var (vm, servicio, _) = await CrearPesajeAsync(() => true);
+        PesajeTicketDto? ticket = null;
+        vm.TicketGenerado += t => ticket = t;
+        vm.LoteManual = true;
+        vm.Lote = "M-1";
+        await CapturarAsync(vm, 40, 537.50m, 454m);
+        vm.Lote = "M-2";
+        Pulsar(vm.GuardarCommand);
+        await Hasta(() => ticket != null);
+
+        Assert.Equal("M-2", ticket!.Lote);
+        Assert.Null(await servicio.ObtenerUltimoBorradorAsync(1));
+    }
+
+    /// <summary>
+    /// Issue 20: a draft write that fails (here its table is gone) is reported through Notificar.
+    /// </summary>
+    [Fact]
+    public async Task PesajeEntrada_FallaElBorrador_SeAvisa()
+    {
+        var (vm, _, f) = await CrearPesajeAsync(() => true);
+        var avisos = new List<string>();
+        vm.Notificar += avisos.Add;
+        using (var cn = f.Create()) cn.Execute("DROP TABLE PesajeBorradorLote;");
+
+        vm.CajasRecibidas = 40;
+        vm.SetPesoDesdeBascula(537.50m);
+        Pulsar(vm.AgregarCommand);
+        await Hasta(() => avisos.Any(x => x.Contains("PesajeBorradorLote")));
+    }
+
+    /// <summary>
+    /// Issue 20: left running, the simulated scale settles and raises StableWeight (in about 5 s).
+    /// </summary>
+    [Fact]
+    public async Task BasculaSimulada_LlegaAPesoEstable()
+    {
+        var bascula = new SimulatedWeightSource();
+        var estable = new TaskCompletionSource<decimal>();
+        bascula.StableWeight += w => estable.TrySetResult(w);
+        bascula.Start();
+        try
+        {
+            Assert.Same(estable.Task, await Task.WhenAny(estable.Task, Task.Delay(TimeSpan.FromSeconds(60))));
+        }
+        finally
+        {
+            bascula.Stop();
+        }
     }
 
     [Fact]
@@ -199,6 +260,30 @@ public class PesajeProveedoresCatalogosViewModelTests
         c.Seleccionar(c.BuscarActivo()!);
         Pulsar(c.Eliminar);
         await Hasta(() => c.BuscarActivo() == null);
+    }
+
+    /// <summary>
+    /// Issue 20: in a comma-decimal culture "1,5" is 1.5 kg, and "1.75" stays 1.75 kg.
+    /// </summary>
+    [Fact]
+    public async Task Catalogos_PesoConComaDecimal_SeLeeEnLaCulturaDelOperador()
+    {
+        var f = await DemoDatabase.CreateAsync();
+        var vm = new TarasViewModel(new SqliteTaraRepository(f), new SqliteCajaRepository(f), new SqliteTipoMangoRepository(f),
+            new SqliteClienteRepository(f), new SqliteCausaBorradoRepository(f));
+        await Hasta(() => vm.ListaCausasBorrado.Count > 0);
+        var cultura = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("es-ES");
+        try
+        {
+            vm.PesoKgTexto = "1,5";
+            vm.CajaPesoKgTexto = "1.75";
+            Assert.Equal((1.5m, 1.75m), (vm.Form.PesoKg, vm.CajaForm.PesoKg));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = cultura;
+        }
     }
 
     [Fact]

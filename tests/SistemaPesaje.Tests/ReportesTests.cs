@@ -105,6 +105,33 @@ public class ReportesTests
         Assert.Equal((System.Globalization.ISOWeek.GetWeekOfYear(DateTime.UtcNow), 2, 1500m), (vm.PorSemana[0].Semana, vm.PorSemana[0].TotalLotes, vm.PorSemana[0].KgReciba));
     }
 
+    /// <summary>
+    /// Issue 20: each summary-based export writes the totals of its own query (2 lots received, 1
+    /// lot with rejects), not those of whichever query ran last.
+    /// </summary>
+    [Fact]
+    public async Task Reportes_CadaExportacionEscribeElResumenDeSuConsulta()
+    {
+        var vm = new ReportesViewModel(new SqliteReportesRepository(await SembrarAsync())) { Desde = Desde, Hasta = HastaFecha };
+        async Task<int> LotesExportados(Func<string, Task> exportar)
+        {
+            var path = Path.Combine(Path.GetTempPath(), "SistemaPesajeTests", Guid.NewGuid().ToString("N") + ".xlsx");
+            await exportar(path);
+            using var wb = new XLWorkbook(path);
+            return wb.Worksheet("Resumen").Cell(5, 2).GetValue<int>();
+        }
+
+        Pulsar(vm.ConsultarRezagaCommand);
+        await Hasta(() => vm.DetalleRezagaPorLote.Count == 2);
+        Pulsar(vm.ConsultarProveedorCommand);
+        await Hasta(() => vm.DetallePorLote.Count == 2 && vm.TotalLotes == 2);
+        Assert.Equal(1, await LotesExportados(vm.ExportarExcelRezagaAsync));
+
+        Pulsar(vm.ConsultarRezagaCommand);
+        await Hasta(() => vm.TotalLotes == 1);
+        Assert.Equal(2, await LotesExportados(vm.ExportarExcelProveedorAsync));
+    }
+
     [Fact]
     public async Task Reportes_FiltrosDeProveedorYCliente()
     {

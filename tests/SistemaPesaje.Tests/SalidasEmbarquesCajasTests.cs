@@ -1,3 +1,5 @@
+using System.Globalization;
+using Dapper;
 using SistemaPesaje.Application.Reports.Dtos;
 using SistemaPesaje.Application.Services;
 using SistemaPesaje.Data.Sqlite;
@@ -103,6 +105,45 @@ public class SalidasEmbarquesCajasTests
         }
     }
 
+    /// <summary>
+    /// Issue 20: a folio edited after its lot was loaded unloads the lot until it is searched, so
+    /// no pallet goes to an unchecked folio with the old lot's totals.
+    /// </summary>
+    [Fact]
+    public async Task Rezaga_FolioEditadoTrasCargar_DescargaElLote()
+    {
+        var vm = await SalidasAsync(await LoteAsync(), 1);
+        await CargarLoteAsync(vm);
+        vm.FolioLote = "LT00002";
+        vm.CajasRecibidas = 20;
+        vm.SetPesoDesdeBascula(200m);
+
+        Assert.Equal((false, 0m), (vm.LoteCargado, vm.KgTotales));
+        Assert.False(vm.AgregarCommand.CanExecute(null));
+    }
+
+    /// <summary>
+    /// Issue 20: a pallet whose draft cannot be stored (here its table is gone) is reported and
+    /// not kept in the capture, where the final save would leave it out.
+    /// </summary>
+    [Fact]
+    public async Task Rezaga_FallaElBorrador_LaTarimaNoQuedaEnCaptura()
+    {
+        var f = await LoteAsync();
+        var vm = await SalidasAsync(f, 1);
+        var avisos = new List<string>();
+        vm.Notificar += avisos.Add;
+        await CargarLoteAsync(vm);
+        using (var cn = f.Create()) cn.Execute("DROP TABLE SalidasBorradorDetalle;");
+
+        vm.CajasRecibidas = 20;
+        vm.SetPesoDesdeBascula(200m);
+        Pulsar(vm.AgregarCommand);
+        await Hasta(() => avisos.Any(x => x.StartsWith("Error al guardar")));
+        Assert.Empty(vm.Intermedia);
+        Assert.Equal(0m, vm.TotalIntermedia);
+    }
+
     [Fact]
     public async Task Rezaga_TarimasDeDosEstaciones_UnSoloTicketConAmbas()
     {
@@ -165,6 +206,31 @@ public class SalidasEmbarquesCajasTests
         Assert.Equal((1, "Caja demo", 10), (caja.CajaId, caja.CajaNombre, caja.Cantidad));
     }
 
+    /// <summary>
+    /// Issue 20: in a comma-decimal culture a manual gross weight typed with a point is not read as
+    /// grouping; a comma and the screen's own grouped text still read as before.
+    /// </summary>
+    [Fact]
+    public async Task Embarque_PesoManualEnCulturaDeComa_NoSeMultiplica()
+    {
+        var f = await LoteAsync();
+        var vm = new EmbarquesViewModel(new EmbarquesService(new SqliteEmbarquesRepository(f)), new SqliteTaraRepository(f),
+            new SqliteClienteRepository(f), 1);
+        await Hasta(() => vm.LoteEnvio == "R00001");
+        vm.DestinoSeleccionado = vm.Destinos.Single(x => x.Nombre == "Deshidratacion");
+        var cultura = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("es-ES");
+        try
+        {
+            var leidos = new[] { "537.5", "537,25", "1.234,5" }.Select(texto => { vm.PesoBrutoTexto = texto; return vm.PesoBrutoEnVivo; });
+            Assert.Equal([537.5m, 537.25m, 1234.5m], leidos.ToList());
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = cultura;
+        }
+    }
+
     private static async Task<EntregaCajasViewModel> EntregaCajasAsync(SqliteConnectionFactory f)
     {
         var vm = new EntregaCajasViewModel(new SqliteCajaRepository(f), new SqliteProveedorRepository(f), new SqliteClienteRepository(f), 1);
@@ -193,6 +259,23 @@ public class SalidasEmbarquesCajasTests
         Assert.Equal(12, vm.PendienteProveedor);
         Assert.Equal(("CE00002", "EntradaRetornoCliente", "Cliente Demo", "Obvato", 5),
             (tickets[1].Folio, tickets[1].Movimiento, tickets[1].ClienteNombre, tickets[1].CategoriaCaja, tickets[1].CajasEntregadas));
+    }
+
+    /// <summary>
+    /// Issue 20: a catalog reload that fails (here the clients table is gone) is reported through
+    /// Notificar, as the constructor's first load is.
+    /// </summary>
+    [Fact]
+    public async Task EntregaCajas_FallaAlCargarCatalogos_SeAvisa()
+    {
+        var f = await LoteAsync();
+        var vm = await EntregaCajasAsync(f);
+        var avisos = new List<string>();
+        vm.Notificar += avisos.Add;
+        using (var cn = f.Create()) cn.Execute("DROP TABLE Clientes;");
+
+        Pulsar(vm.RefrescarCommand);
+        await Hasta(() => avisos.Any(x => x.Contains("Clientes")));
     }
 
     /// <summary>

@@ -279,67 +279,74 @@ public sealed class EntregaCajasViewModel : ViewModelBase
 
     public async Task RecargarCatalogosAsync()
     {
-        var proveedorActual = ProveedorSeleccionado?.CodigoProveedor;
-        var cajaActual = CajaSeleccionada?.CajaId;
-        var clienteActual = ClienteSeleccionado?.ClienteId ?? 0;
-        // With no category selected, the category is taken from the current crate, normalized, so
-        // the filter survives a reload.
-        var categoriaActual = CategoriaCajaSeleccionada?.Clave ?? NormalizarCategoria(CajaSeleccionada?.CategoriaCaja);
+        try
+        {
+            var proveedorActual = ProveedorSeleccionado?.CodigoProveedor;
+            var cajaActual = CajaSeleccionada?.CajaId;
+            var clienteActual = ClienteSeleccionado?.ClienteId ?? 0;
+            // With no category selected, the category is taken from the current crate, normalized, so
+            // the filter survives a reload.
+            var categoriaActual = CategoriaCajaSeleccionada?.Clave ?? NormalizarCategoria(CajaSeleccionada?.CategoriaCaja);
 
-        var proveedores = (await _proveedorRepo.ObtenerTodosAsync())
-            .OrderBy(x => x.NombreCompleto)
-            .ToList();
+            var proveedores = (await _proveedorRepo.ObtenerTodosAsync())
+                .OrderBy(x => x.NombreCompleto)
+                .ToList();
 
-        Proveedores.Clear();
-        Proveedores.Add(_sinProveedor);
-        foreach (var proveedor in proveedores)
-            Proveedores.Add(proveedor);
+            Proveedores.Clear();
+            Proveedores.Add(_sinProveedor);
+            foreach (var proveedor in proveedores)
+                Proveedores.Add(proveedor);
 
-        var clientes = (await _clienteRepo.ObtenerActivosAsync())
-            .OrderBy(x => x.NombreCliente)
-            .ThenBy(x => x.ClaveCliente)
-            .ToList();
+            var clientes = (await _clienteRepo.ObtenerActivosAsync())
+                .OrderBy(x => x.NombreCliente)
+                .ThenBy(x => x.ClaveCliente)
+                .ToList();
 
-        Clientes.Clear();
-        foreach (var cliente in clientes)
-            Clientes.Add(cliente);
+            Clientes.Clear();
+            foreach (var cliente in clientes)
+                Clientes.Add(cliente);
 
-        var cajas = await _cajaRepo.ObtenerActivasAsync();
-        _todasLasCajas = cajas
-            .OrderBy(x => x.Nombre)
-            .ThenBy(x => x.TamanoKg)
-            .ToList();
+            var cajas = await _cajaRepo.ObtenerActivasAsync();
+            _todasLasCajas = cajas
+                .OrderBy(x => x.Nombre)
+                .ThenBy(x => x.TamanoKg)
+                .ToList();
 
-        // The previous supplier is kept when it still exists. Otherwise the first entry with a
-        // non-blank code is chosen. The placeholder is chosen only when no real supplier is
-        // loaded.
-        ProveedorSeleccionado =
-            Proveedores.FirstOrDefault(x => string.Equals(x.CodigoProveedor, proveedorActual, StringComparison.OrdinalIgnoreCase))
-            ?? Proveedores.FirstOrDefault(x => !string.IsNullOrWhiteSpace(x.CodigoProveedor))
-            ?? Proveedores.FirstOrDefault();
+            // The previous supplier is kept when it still exists. Otherwise the first entry with a
+            // non-blank code is chosen. The placeholder is chosen only when no real supplier is
+            // loaded.
+            ProveedorSeleccionado =
+                Proveedores.FirstOrDefault(x => string.Equals(x.CodigoProveedor, proveedorActual, StringComparison.OrdinalIgnoreCase))
+                ?? Proveedores.FirstOrDefault(x => !string.IsNullOrWhiteSpace(x.CodigoProveedor))
+                ?? Proveedores.FirstOrDefault();
 
-        ClienteSeleccionado =
-            Clientes.FirstOrDefault(x => x.ClienteId == clienteActual)
-            ?? Clientes.FirstOrDefault();
+            ClienteSeleccionado =
+                Clientes.FirstOrDefault(x => x.ClienteId == clienteActual)
+                ?? Clientes.FirstOrDefault();
 
-        CategoriaCajaSeleccionada =
-            CategoriasCaja.FirstOrDefault(x => string.Equals(x.Clave, categoriaActual, StringComparison.OrdinalIgnoreCase))
-            ?? CategoriasCaja.FirstOrDefault();
+            CategoriaCajaSeleccionada =
+                CategoriasCaja.FirstOrDefault(x => string.Equals(x.Clave, categoriaActual, StringComparison.OrdinalIgnoreCase))
+                ?? CategoriasCaja.FirstOrDefault();
 
-        // The crate filter runs after the category is set. The category setter already filtered
-        // once, but _todasLasCajas was only just replaced, so this pass restores the previously
-        // chosen crate by id.
-        AplicarFiltroCajas(cajaActual);
+            // The crate filter runs after the category is set. The category setter already filtered
+            // once, but _todasLasCajas was only just replaced, so this pass restores the previously
+            // chosen crate by id.
+            AplicarFiltroCajas(cajaActual);
 
-        // The existing movement type is kept on reload. It falls back to the first option only
-        // when none is set.
-        TipoMovimientoSeleccionado ??= TiposMovimiento.FirstOrDefault();
-        // A new folio is requested only in automatic mode and only when the field is blank, so a
-        // reload does not consume or replace a folio already shown.
-        if (string.IsNullOrWhiteSpace(FolioEntrega) && FolioAutomatico)
-            await CargarSiguienteFolioAsync();
+            // The existing movement type is kept on reload. It falls back to the first option only
+            // when none is set.
+            TipoMovimientoSeleccionado ??= TiposMovimiento.FirstOrDefault();
+            // A new folio is requested only in automatic mode and only when the field is blank, so a
+            // reload does not consume or replace a folio already shown.
+            if (string.IsNullOrWhiteSpace(FolioEntrega) && FolioAutomatico)
+                await CargarSiguienteFolioAsync();
 
-        await CargarResumenYMovimientosAsync();
+            await CargarResumenYMovimientosAsync();
+        }
+        catch (Exception ex)
+        {
+            Notificar?.Invoke("No fue posible cargar los catalogos de cajas: " + ex.Message);
+        }
     }
 
     private async Task NuevoAsync()

@@ -532,9 +532,8 @@ namespace SistemaPesaje.ViewModels.Configuracion
                     connection.TrustServerCertificate).ConnectionString;
 
             // On a rename, the display list is updated at the same position so the order stays the
-            // same. The selection still holds the old name, and ObtenerConexionPorNombre will no
-            // longer find that name. RenombrarConexionSeleccionadaSiHaceFalta realigns them at
-            // save.
+            // same. The selection then moves to the new name, after the list update, so that
+            // ObtenerConexionPorNombre still finds this profile for later captures and the save.
             if (!string.Equals(previousName, connection.ConnectionName, StringComparison.OrdinalIgnoreCase))
             {
                 var index = ConexionesBaseDeDatos
@@ -543,6 +542,8 @@ namespace SistemaPesaje.ViewModels.Configuracion
                     ?.idx ?? -1;
                 if (index >= 0)
                     ConexionesBaseDeDatos[index] = connection.ConnectionName;
+                _conexionSeleccionada = connection.ConnectionName;
+                OnPropertyChanged(nameof(ConexionSeleccionada));
             }
         }
 
@@ -618,8 +619,8 @@ namespace SistemaPesaje.ViewModels.Configuracion
 
                 preparedConnections.Add(prepared);
 
-                // The comparison is with the selected name, which can still be the old name right
-                // after a rename. If nothing matches, the first profile becomes the active one.
+                // The comparison is with the selected name, which the capture above has moved to a
+                // new name. If nothing matches, the first profile becomes the active one.
                 if (string.Equals(normalizedName, ConexionSeleccionada, StringComparison.OrdinalIgnoreCase))
                     activeConnection = prepared;
             }
@@ -932,10 +933,17 @@ namespace SistemaPesaje.ViewModels.Configuracion
                 e.Graphics.DrawString("Estado: impresión de prueba enviada correctamente.", fontCuerpo, System.Drawing.Brushes.Black, x, y);
             };
 
-            // This prints synchronously on the calling thread. An exception from the spooler is
-            // not caught here.
-            doc.Print();
-            Estado = "Enviado a impresión.";
+            // This prints synchronously on the calling thread. An exception from the spooler, for
+            // an offline or invalid printer, goes to Estado as the other commands' errors do.
+            try
+            {
+                doc.Print();
+                Estado = "Enviado a impresión.";
+            }
+            catch (Exception ex)
+            {
+                Estado = "Error al imprimir prueba: " + ex.Message;
+            }
         }
     }
 }

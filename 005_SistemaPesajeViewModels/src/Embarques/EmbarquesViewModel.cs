@@ -226,11 +226,15 @@ public sealed class EmbarquesViewModel : ViewModelBase
         get => PesoBrutoEnVivo.ToString("N1");
         set
         {
-            // The typed weight is read in the current culture first, then invariant, so both
-            // decimal separators are accepted. Negative values are clamped to 0, and text that
-            // cannot be parsed is ignored.
+            // The typed weight is read without group separators first, in the current culture and
+            // then invariant, so both decimal separators are accepted: under a decimal comma
+            // "537.5" is 537.5, not 5375. Only text that neither reads, such as the grouped
+            // "1.234,5" this property shows, is read again with group separators in the same
+            // order. Negative values are clamped to 0, and text that cannot be parsed is ignored.
             if (!PermitePesoManual) return;
-            if (decimal.TryParse(value, out var p)
+            if (decimal.TryParse(value, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var p)
+                || decimal.TryParse(value, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out p)
+                || decimal.TryParse(value, out p)
                 || decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out p))
                 PesoBrutoEnVivo = p < 0 ? 0 : p;
         }
@@ -902,8 +906,8 @@ public sealed class EmbarquesViewModel : ViewModelBase
 
         var totalDisponible = candidatos.Sum(x => x.KgDisponible);
         // The same 0.05 kg tolerance as in AgregarAsync, so a pallet slightly over the available
-        // total still gets split. Any excess then becomes a remainder that a lot may not be able
-        // to absorb.
+        // total still gets split. Any excess then becomes a remainder that the fallback below
+        // places within that same tolerance.
         if (kgTarima <= 0m || totalDisponible <= 0m || kgTarima > totalDisponible + 0.05m)
             return new List<EmbarqueLoteDisponibilidadDto>();
 
@@ -942,9 +946,9 @@ public sealed class EmbarquesViewModel : ViewModelBase
         if (restante > 0m)
         {
             // Fallback for what the per-gram pass could not place, for example when capped lots
-            // had no room. The last lot that can take the whole remainder absorbs it, with half a
-            // gram of slack for rounding.
-            var ajuste = resultado.LastOrDefault(x => x.KgDisponible - x.KgEmbarcado >= restante - 0.0005m);
+            // had no room. The last lot that can take the whole remainder absorbs it, with the
+            // 0.05 kg tolerance as slack, so a pallet up to 0.05 kg over the total is placed.
+            var ajuste = resultado.LastOrDefault(x => x.KgDisponible - x.KgEmbarcado >= restante - 0.05m);
             if (ajuste != null)
             {
                 ajuste.KgEmbarcado = Math.Round(ajuste.KgEmbarcado + restante, 3, MidpointRounding.AwayFromZero);

@@ -360,20 +360,27 @@ public sealed class PesajeViewModel : ViewModelBase
 
     public async Task CargarProveedoresAsync()
     {
-        // Captured before Clear() so the same supplier can be reselected after reload. If it no
-        // longer exists, the first supplier alphabetically is chosen.
-        var proveedorActual = ProveedorSeleccionado?.CodigoProveedor;
-        Proveedores.Clear();
-        var lista = await _proveedorRepo.ObtenerTodosAsync();
-        foreach (var p in lista.OrderBy(x => x.NombreCompleto))
-            Proveedores.Add(p);
+        try
+        {
+            // Captured before Clear() so the same supplier can be reselected after reload. If it no
+            // longer exists, the first supplier alphabetically is chosen.
+            var proveedorActual = ProveedorSeleccionado?.CodigoProveedor;
+            Proveedores.Clear();
+            var lista = await _proveedorRepo.ObtenerTodosAsync();
+            foreach (var p in lista.OrderBy(x => x.NombreCompleto))
+                Proveedores.Add(p);
 
-        ProveedorSeleccionado = Proveedores.FirstOrDefault(x =>
-            string.Equals(x.CodigoProveedor, proveedorActual, StringComparison.OrdinalIgnoreCase))
-            ?? Proveedores.FirstOrDefault();
+            ProveedorSeleccionado = Proveedores.FirstOrDefault(x =>
+                string.Equals(x.CodigoProveedor, proveedorActual, StringComparison.OrdinalIgnoreCase))
+                ?? Proveedores.FirstOrDefault();
 
-        AgregarCommand.RaiseCanExecuteChanged();
-        GuardarCommand.RaiseCanExecuteChanged();
+            AgregarCommand.RaiseCanExecuteChanged();
+            GuardarCommand.RaiseCanExecuteChanged();
+        }
+        catch (Exception ex)
+        {
+            Notificar?.Invoke($"No fue posible cargar los proveedores: {ex.Message}");
+        }
     }
 
     private async Task NuevoLoteAsync()
@@ -568,99 +575,107 @@ public sealed class PesajeViewModel : ViewModelBase
 
     private async Task AgregarAsync()
     {
-        var lote = Lote.Trim();
-        var pallet = Pallet.Trim();
-        var tarimaKg = TarimaSeleccionada?.Kg ?? 0m;
-        // The pallet comparison ignores case, so "p1" and "P1" are the same pallet.
-        var reemplazaPallet = string.Equals(_palletPendienteReemplazo, pallet, StringComparison.OrdinalIgnoreCase);
-        var existentes = Intermedia.Where(x => string.Equals(x.Pallet, pallet, StringComparison.OrdinalIgnoreCase)).ToList();
-        if (existentes.Count > 0 && !reemplazaPallet)
+        try
         {
-            Notificar?.Invoke($"El pallet {pallet} ya existe en la captura. Usa reemplazar o continúa con el siguiente pallet.");
-            return;
-        }
-
-        // A replacement removes the old rows both in memory and in the stored draft before the new
-        // row is validated. If validation below fails, the pallet stays removed.
-        if (existentes.Count > 0)
-        {
-            foreach (var existente in existentes)
-                Intermedia.Remove(existente);
-
-            await _pesajeService.BorrarBorradorDetalleAsync(lote, _estacionId, pallet);
-        }
-
-        var cajasCapturadas = ObtenerCajasCapturadas();
-        if (cajasCapturadas.Count == 0)
-        {
-            Notificar?.Invoke("Captura al menos un tipo de caja con cantidad mayor a cero.");
-            return;
-        }
-
-        // Mixed mode needs two captured entries. A second entry with zero quantity is dropped by
-        // AgregarCajaCapturada, so this catches it.
-        if (CajaMixta && cajasCapturadas.Count < 2)
-        {
-            Notificar?.Invoke("En caja mixta captura cantidad para los dos tipos de caja.");
-            return;
-        }
-
-        // Two entries with the same box id mean the same type was picked twice in mixed mode.
-        if (CajaMixta && cajasCapturadas.Select(x => x.CajaId).Distinct().Count() != cajasCapturadas.Count)
-        {
-            Notificar?.Invoke("En caja mixta selecciona dos tipos de caja diferentes.");
-            return;
-        }
-
-        var item = new PesajeItemVm
-        {
-            Lote = lote,
-            Pallet = pallet,
-            PesoKg = PesoNeto,
-            CajaId = cajasCapturadas.First().CajaId,
-            CajaDescripcion = ConstruirDescripcionCajas(cajasCapturadas),
-            Cajas = cajasCapturadas.Sum(x => x.Cantidad),
-            TaraKg = TaraKg,
-            PesoBrutoKg = PesoBrutoEnVivo,
-            TarimaKg = tarimaKg,
-            Observaciones = "",
-            CajasDetalle = cajasCapturadas
-        };
-
-        // Added to memory before the draft is written. If the draft write throws, the row remains
-        // on screen but not in storage, and the fields below are not reset.
-        Intermedia.Add(item);
-
-        await _pesajeService.GuardarBorradorAsync(
-            lote,
-            ProveedorSeleccionado!.CodigoProveedor,
-            TipoMangoSeleccionado ?? "",
-            _estacionId,
-            item.Pallet,
-            item.PesoKg,
-            item.TaraKg,
-            item.PesoBrutoKg,
-            item.Cajas,
-            item.TarimaKg,
-            item.CajaId,
-            item.CajasDetalle.Select(x => new PesajeDetalleCaja
+            var lote = Lote.Trim();
+            var pallet = Pallet.Trim();
+            var tarimaKg = TarimaSeleccionada?.Kg ?? 0m;
+            // The pallet comparison ignores case, so "p1" and "P1" are the same pallet.
+            var reemplazaPallet = string.Equals(_palletPendienteReemplazo, pallet, StringComparison.OrdinalIgnoreCase);
+            var existentes = Intermedia.Where(x => string.Equals(x.Pallet, pallet, StringComparison.OrdinalIgnoreCase)).ToList();
+            if (existentes.Count > 0 && !reemplazaPallet)
             {
-                CajaId = x.CajaId,
-                CajaDescripcion = x.CajaDescripcion,
-                Cantidad = x.Cantidad
-            }));
+                Notificar?.Invoke($"El pallet {pallet} ya existe en la captura. Usa reemplazar o continúa con el siguiente pallet.");
+                return;
+            }
 
-        if (string.Equals(_palletPendienteReemplazo, item.Pallet, StringComparison.OrdinalIgnoreCase))
-            _palletPendienteReemplazo = null;
+            // A replacement removes the old rows both in memory and in the stored draft before the new
+            // row is validated. If validation below fails, the pallet stays removed.
+            if (existentes.Count > 0)
+            {
+                foreach (var existente in existentes)
+                    Intermedia.Remove(existente);
 
-        // Box counts are reset after each pallet, but the supplier, pallet type, box types and
-        // live weight stay as they were.
-        ActualizarPalletSiguiente();
-        CajasRecibidas = 0;
-        CajasMixtasRecibidas = 0;
-        RecalcularTaraYNeto();
-        GuardarCommand.RaiseCanExecuteChanged();
-        AgregarCommand.RaiseCanExecuteChanged();
+                await _pesajeService.BorrarBorradorDetalleAsync(lote, _estacionId, pallet);
+            }
+
+            var cajasCapturadas = ObtenerCajasCapturadas();
+            if (cajasCapturadas.Count == 0)
+            {
+                Notificar?.Invoke("Captura al menos un tipo de caja con cantidad mayor a cero.");
+                return;
+            }
+
+            // Mixed mode needs two captured entries. A second entry with zero quantity is dropped by
+            // AgregarCajaCapturada, so this catches it.
+            if (CajaMixta && cajasCapturadas.Count < 2)
+            {
+                Notificar?.Invoke("En caja mixta captura cantidad para los dos tipos de caja.");
+                return;
+            }
+
+            // Two entries with the same box id mean the same type was picked twice in mixed mode.
+            if (CajaMixta && cajasCapturadas.Select(x => x.CajaId).Distinct().Count() != cajasCapturadas.Count)
+            {
+                Notificar?.Invoke("En caja mixta selecciona dos tipos de caja diferentes.");
+                return;
+            }
+
+            var item = new PesajeItemVm
+            {
+                Lote = lote,
+                Pallet = pallet,
+                PesoKg = PesoNeto,
+                CajaId = cajasCapturadas.First().CajaId,
+                CajaDescripcion = ConstruirDescripcionCajas(cajasCapturadas),
+                Cajas = cajasCapturadas.Sum(x => x.Cantidad),
+                TaraKg = TaraKg,
+                PesoBrutoKg = PesoBrutoEnVivo,
+                TarimaKg = tarimaKg,
+                Observaciones = "",
+                CajasDetalle = cajasCapturadas
+            };
+
+            // Added to memory before the draft is written. If the draft write throws, the row
+            // remains on screen but not in storage, the fields below are not reset, and the catch
+            // shows the error.
+            Intermedia.Add(item);
+
+            await _pesajeService.GuardarBorradorAsync(
+                lote,
+                ProveedorSeleccionado!.CodigoProveedor,
+                TipoMangoSeleccionado ?? "",
+                _estacionId,
+                item.Pallet,
+                item.PesoKg,
+                item.TaraKg,
+                item.PesoBrutoKg,
+                item.Cajas,
+                item.TarimaKg,
+                item.CajaId,
+                item.CajasDetalle.Select(x => new PesajeDetalleCaja
+                {
+                    CajaId = x.CajaId,
+                    CajaDescripcion = x.CajaDescripcion,
+                    Cantidad = x.Cantidad
+                }));
+
+            if (string.Equals(_palletPendienteReemplazo, item.Pallet, StringComparison.OrdinalIgnoreCase))
+                _palletPendienteReemplazo = null;
+
+            // Box counts are reset after each pallet, but the supplier, pallet type, box types and
+            // live weight stay as they were.
+            ActualizarPalletSiguiente();
+            CajasRecibidas = 0;
+            CajasMixtasRecibidas = 0;
+            RecalcularTaraYNeto();
+            GuardarCommand.RaiseCanExecuteChanged();
+            AgregarCommand.RaiseCanExecuteChanged();
+        }
+        catch (Exception ex)
+        {
+            Notificar?.Invoke(ex.Message);
+        }
     }
 
     private bool PuedeGuardar() =>
@@ -722,7 +737,10 @@ public sealed class PesajeViewModel : ViewModelBase
                 detalles);
 
             // Limpia borrador de esta lote/estación
-            await _pesajeService.BorrarBorradorAsync(lote, _estacionId);
+            // Rows captured before the lot number was edited by hand keep their draft under the
+            // number they were captured with, so those drafts are cleared as well.
+            foreach (var loteBorrador in Intermedia.Select(x => x.Lote).Append(lote).Distinct())
+                await _pesajeService.BorrarBorradorAsync(loteBorrador, _estacionId);
 
             // Totals come from the in-memory rows, which are the same rows that were saved.
             var kgNetos = Intermedia.Sum(x => x.PesoKg);

@@ -52,15 +52,15 @@ public sealed class SimulatedWeightSource : IWeightSource
         }
 
         // a veces cambia el peso un poquito durante la inspección
-        if (_rnd.Next(0, 100) < 70)
+        if (_rnd.Next(0, 100) < 5)
         {
             // NextDouble is in [0,1), so delta lies in [-0.1, 0.1) kg.
             var delta = (decimal)(_rnd.NextDouble() * 0.2 - 0.1); // ±0.1kg
             // The weight never goes below zero.
             _current = Math.Max(0, _current + delta);
             _current = Math.Round(_current, 3);
-            // Only a tick that changes the weight restarts the stability window; about 30% of
-            // ticks leave it untouched.
+            // Only a tick that changes the weight restarts the stability window; about 95% of
+            // ticks leave it untouched, so 3 unchanged seconds (15 ticks) come after about 5 s.
             _lastChangeUtc = DateTime.UtcNow;
         }
 

@@ -94,14 +94,21 @@ namespace SistemaPesaje.ViewModels.Proveedores
 
         private async Task CargarAsync()
         {
-            Lista.Clear();
-            var items = await _repo.ObtenerTodosAsync();
-            foreach (var p in items)
-                Lista.Add(p);
+            try
+            {
+                Lista.Clear();
+                var items = await _repo.ObtenerTodosAsync();
+                foreach (var p in items)
+                    Lista.Add(p);
 
-            // After every reload the screen goes back to new-supplier mode and, in automatic mode,
-            // asks for a fresh code.
-            await NuevoAsync();
+                // After every reload the screen goes back to new-supplier mode and, in automatic mode,
+                // asks for a fresh code.
+                await NuevoAsync();
+            }
+            catch (Exception ex)
+            {
+                Notificar?.Invoke($"No fue posible cargar los proveedores: {ex.Message}");
+            }
         }
 
         private async Task NuevoAsync()

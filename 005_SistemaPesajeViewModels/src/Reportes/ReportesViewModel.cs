@@ -368,10 +368,11 @@ public sealed class ReportesViewModel : ViewModelBase
 
         await Task.WhenAll(resumenTask, proveedoresTask, detalleTask);
 
-        // The receipts, rejects and weekly queries all write the same summary fields. Whichever of
-        // them ran last decides what every summary-based export writes, because those exports
-        // rebuild their totals from these fields.
+        // The receipts, rejects and weekly queries all write the same summary fields, so the
+        // totals on screen are those of whichever ran last. Each query keeps its own copy of the
+        // summary right away, and its export writes that copy.
         AplicarResumen(await resumenTask);
+        _resumenProveedor = ConstruirResumenActual();
 
         PorProveedor.Clear();
         foreach (var h in await proveedoresTask)
@@ -400,6 +401,7 @@ public sealed class ReportesViewModel : ViewModelBase
         await Task.WhenAll(resumenTask, detalleTask);
 
         AplicarResumen(await resumenTask);
+        _resumenRezaga = ConstruirResumenActual();
 
         DetalleRezagaPorLote.Clear();
         foreach (var h in await detalleTask)
@@ -491,6 +493,7 @@ public sealed class ReportesViewModel : ViewModelBase
         await Task.WhenAll(resumenTask, semanasTask, detalleTask);
 
         AplicarResumen(await resumenTask);
+        _resumenSemanal = ConstruirResumenActual();
 
         PorSemana.Clear();
         foreach (var h in await semanasTask)
@@ -545,7 +548,7 @@ public sealed class ReportesViewModel : ViewModelBase
             Desde,
             Hasta,
             ProveedorFiltroTexto,
-            ConstruirResumenActual(),
+            _resumenProveedor,
             PorProveedor.ToList(),
             DetallePorLote.ToList());
 
@@ -555,7 +558,7 @@ public sealed class ReportesViewModel : ViewModelBase
             Desde,
             Hasta,
             ProveedorFiltroTexto,
-            ConstruirResumenActual(),
+            _resumenRezaga,
             DetalleRezagaPorLote.ToList());
 
     public async Task ExportarExcelEmbarquesAsync(string path)
@@ -591,9 +594,15 @@ public sealed class ReportesViewModel : ViewModelBase
         => await ReportesExcelExporter.ExportarSemanalAsync(
             path,
             AnioSeleccionado,
-            ConstruirResumenActual(),
+            _resumenSemanal,
             PorSemana.ToList(),
             DetallePorLoteSemanal.ToList());
+
+    /// <summary>
+    /// Each summary-based report's totals as its own last query applied them, taken with
+    /// ConstruirResumenActual right after that query's AplicarResumen. Empty until it runs.
+    /// </summary>
+    private ReporteResumenDto _resumenProveedor = new(), _resumenRezaga = new(), _resumenSemanal = new();
 
     /// <summary>
     /// This rebuilds the summary from the current property values rather than from the repository,

@@ -107,6 +107,10 @@ public sealed class SalidasViewModel : ViewModelBase
         {
             if (SetProperty(ref _folioLote, value))
             {
+                // Editing the folio unloads the lot, so pallets go only to a folio that BuscarAsync
+                // has found and loaded, never with the totals of the lot loaded before.
+                if (LoteCargado)
+                    LimpiarResumen();
                 BuscarCommand.RaiseCanExecuteChanged();
                 GuardarCommand.RaiseCanExecuteChanged();
             }
@@ -548,8 +552,9 @@ public sealed class SalidasViewModel : ViewModelBase
                 return;
             }
 
-            // Setting FolioLote only re-evaluates commands. The type was already switched when the
-            // draft was selected, and that switch cleared the capture.
+            // Setting FolioLote unloads any lot loaded before, and the fields below load this one.
+            // The type was already switched when the draft was selected, and that switch cleared
+            // the capture.
             FolioLote = folio;
             Proveedor = resumen.CodigoProveedor + " - " + resumen.ProveedorNombre;
             FechaCaptura = resumen.FechaCaptura;
@@ -702,10 +707,6 @@ public sealed class SalidasViewModel : ViewModelBase
                 TarimaKg = tarimaKg
             };
 
-            // The item is shown in the list before GuardarBorradorAsync runs. An exception from
-            // the save is reported by the catch, and the item remains listed.
-            Intermedia.Add(item);
-
             await _salidas.GuardarBorradorAsync(
                 folio,
                 _estacionId,
@@ -717,6 +718,11 @@ public sealed class SalidasViewModel : ViewModelBase
                 item.Cajas,
                 item.TarimaKg
                 );
+
+            // The item is listed only once GuardarBorradorAsync has stored it, because the final
+            // save moves the stored draft. An exception from the save is reported by the catch,
+            // and the item is not listed.
+            Intermedia.Add(item);
 
             // The next pallet is asked for only after the draft row is stored, so the service sees
             // the new pallet.

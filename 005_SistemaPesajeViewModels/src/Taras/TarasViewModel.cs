@@ -102,7 +102,7 @@ public ObservableCollection<CausaBorradoCatalogo> ListaCausasBorrado { get; } = 
         EliminarCausaCommand = new RelayCommand(async () => await EliminarCausaAsync(), PuedeEliminarCausa);
 
         // Fire-and-forget initial load: the constructor returns before the lists are filled, and
-        // an exception thrown by a repository here is not observed by any caller.
+        // CargarAsync reports a repository failure through Notificar.
         _ = CargarAsync();
     }
 
@@ -112,52 +112,59 @@ public ObservableCollection<CausaBorradoCatalogo> ListaCausasBorrado { get; } = 
     /// </summary>
     private async Task CargarAsync()
     {
-        Lista.Clear();
-        var tarimas = await _taraRepo.ObtenerTodosAsync();
-
-        // Only tares whose TipoTara is "Tarima" (any letter case) are listed; other tare types
-        // stay in the repository but never appear or become editable here.
-        foreach (var item in tarimas.Where(x =>
-                     string.Equals(x.TipoTara, "Tarima", StringComparison.OrdinalIgnoreCase)))
+        try
         {
-            Lista.Add(item);
-        }
+            Lista.Clear();
+            var tarimas = await _taraRepo.ObtenerTodosAsync();
 
-        ListaCajas.Clear();
-        var cajas = await _cajaRepo.ObtenerTodasAsync();
-        foreach (var item in cajas)
+            // Only tares whose TipoTara is "Tarima" (any letter case) are listed; other tare types
+            // stay in the repository but never appear or become editable here.
+            foreach (var item in tarimas.Where(x =>
+                         string.Equals(x.TipoTara, "Tarima", StringComparison.OrdinalIgnoreCase)))
+            {
+                Lista.Add(item);
+            }
+
+            ListaCajas.Clear();
+            var cajas = await _cajaRepo.ObtenerTodasAsync();
+            foreach (var item in cajas)
+            {
+                ListaCajas.Add(item);
+            }
+
+            ListaTiposMango.Clear();
+            var tipos = await _tipoMangoRepo.ObtenerTodosAsync();
+            foreach (var item in tipos)
+            {
+                ListaTiposMango.Add(item);
+            }
+
+            ListaClientes.Clear();
+            var clientes = await _clienteRepo.ObtenerTodosAsync();
+            foreach (var item in clientes)
+            {
+                ListaClientes.Add(item);
+            }
+
+            ListaCausasBorrado.Clear();
+            var causas = await _causaRepo.ObtenerTodosAsync();
+            foreach (var item in causas)
+            {
+                ListaCausasBorrado.Add(item);
+            }
+
+            // Must run after the lists are refilled: clearing the collections can null the bound
+            // selections, and these calls then put each form into a fresh new-entry state.
+            await NuevoAsync();
+            await NuevoCajaAsync();
+            await NuevoTipoMangoAsync();
+            await NuevoClienteAsync();
+            await NuevoCausaAsync();
+        }
+        catch (Exception ex)
         {
-            ListaCajas.Add(item);
+            Notificar?.Invoke($"No fue posible cargar los catalogos: {ex.Message}");
         }
-
-        ListaTiposMango.Clear();
-        var tipos = await _tipoMangoRepo.ObtenerTodosAsync();
-        foreach (var item in tipos)
-        {
-            ListaTiposMango.Add(item);
-        }
-
-        ListaClientes.Clear();
-        var clientes = await _clienteRepo.ObtenerTodosAsync();
-        foreach (var item in clientes)
-        {
-            ListaClientes.Add(item);
-        }
-
-        ListaCausasBorrado.Clear();
-        var causas = await _causaRepo.ObtenerTodosAsync();
-        foreach (var item in causas)
-        {
-            ListaCausasBorrado.Add(item);
-        }
-
-        // Must run after the lists are refilled: clearing the collections can null the bound
-        // selections, and these calls then put each form into a fresh new-entry state.
-        await NuevoAsync();
-        await NuevoCajaAsync();
-        await NuevoTipoMangoAsync();
-        await NuevoClienteAsync();
-        await NuevoCausaAsync();
     }
 
     public bool EsEdicion => Seleccionado is not null;
@@ -685,11 +692,14 @@ public ObservableCollection<CausaBorradoCatalogo> ListaCausasBorrado { get; } = 
         => CajaForm.PropertyChanged += (_, _) => GuardarCajaCommand.RaiseCanExecuteChanged();
 
     /// <summary>
-    /// Tries invariant culture first and then the current culture, so "1.5" always parses and "1,5"
-    /// parses when the current culture uses a comma. Under invariant rules, "1,500" is read with a
-    /// thousands separator and becomes 1500.
+    /// Tries invariant culture first and then the current culture, both without group separators,
+    /// so "1.5" always parses and "1,5" is 1.5 when the current culture uses a decimal comma. Only
+    /// text that neither reads, such as the "1,234.500" shown for 1234.5, is read again with group
+    /// separators in the same order; "1,500" then becomes 1500 under a decimal point.
     /// </summary>
     private static bool TryParseDecimal(string? value, out decimal result)
-        => decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out result)
+        => decimal.TryParse(value, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result)
+           || decimal.TryParse(value, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out result)
+           || decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out result)
            || decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out result);
 }
