@@ -235,12 +235,8 @@ namespace SistemaPesaje.UI.Views
 
                         Line($"{(d.Pallet ?? ""),-6} {d.KgNeto,8:N1} {d.Cajas,6} {d.TaraKg,7:N1}");
 
-                        var origenes = d.LotesOrigenTexto ?? "";
-                        if (!string.IsNullOrWhiteSpace(origenes))
-                        {
-                            foreach (var linea in lineasOrigen)
-                                Line(linea);
-                        }
+                        foreach (var linea in lineasOrigen)
+                            Line(linea);
 
                         Line("");
                     }
