@@ -4,7 +4,7 @@
     Creates the tables that the SQL Server repositories read and write but do not create
     themselves, and the stored procedures they call. Run it in the target database, e.g.:
 
-        sqlcmd -S <servidor> -d <base> -E -b -i 002_SistemaPesajeData/src/Sql/SistemaPesaje.sql
+        sqlcmd -S <servidor> -d <base> -E -b -i SistemaPesaje.Data/src/Sql/SistemaPesaje.sql
 
     Safe to run again: tables and indexes are created only when missing and procedures use
     CREATE OR ALTER (SQL Server 2016 SP1 or later). Tables the repositories create through their
