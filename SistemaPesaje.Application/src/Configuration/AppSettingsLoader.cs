@@ -175,7 +175,6 @@ public static class AppSettingsLoader
 
     private static string SanitizeConnectionName(string? connectionName)
     {
-        var trimmed = (connectionName ?? string.Empty).Trim();
-        return trimmed;
+        return (connectionName ?? string.Empty).Trim();
     }
 }
