@@ -266,22 +266,22 @@ public sealed class InicioViewModel : ViewModelBase
             return;
         }
 
-        var anosTask = _repo.ObtenerAniosConDatosAsync();
+        var aniosTask = _repo.ObtenerAniosConDatosAsync();
         var mangosTask = _repo.ObtenerTiposMangoAsync();
 
         // Both lookups run at the same time. The awaits below only read the results that are
         // already finished.
-        await Task.WhenAll(anosTask, mangosTask);
+        await Task.WhenAll(aniosTask, mangosTask);
 
         // The current choices are saved first, because clearing the collections can push the bound
         // selections to null or change them.
         var anioActual = AnioSeleccionado;
         var semanaActual = SemanaSeleccionada?.Semana;
-        var moodoFechaActual = SemanaSeleccionada?.EsFiltroPorFecha == true;
+        var modoFechaActual = SemanaSeleccionada?.EsFiltroPorFecha == true;
         var mangoActual = TipoMangoSeleccionado?.Nombre ?? "";
 
         AniosDisponibles.Clear();
-        foreach (var anio in await anosTask)
+        foreach (var anio in await aniosTask)
         {
             AniosDisponibles.Add(anio);
         }
@@ -307,8 +307,8 @@ public sealed class InicioViewModel : ViewModelBase
 
         // The previous option is matched by mode and week number, since new option instances
         // replace the old ones. If none matches, the same mode is kept.
-        SemanaSeleccionada = Semanas.FirstOrDefault(x => x.EsFiltroPorFecha == moodoFechaActual && x.Semana == semanaActual)
-                             ?? (moodoFechaActual
+        SemanaSeleccionada = Semanas.FirstOrDefault(x => x.EsFiltroPorFecha == modoFechaActual && x.Semana == semanaActual)
+                             ?? (modoFechaActual
                                  ? Semanas.First(x => x.EsFiltroPorFecha)
                                  : Semanas[0]);
 
