@@ -573,7 +573,7 @@ public sealed class EmbarquesViewModel : ViewModelBase
     {
         var tarima = TarimaSeleccionada?.Kg ?? 0m;
         var caja = CajaSeleccionada?.Kg ?? 0m;
-        var cajas = (decimal)Math.Max(0, CajasRecibidas);
+        var cajas = Math.Max(0, CajasRecibidas);
         TaraKg = tarima + (cajas * caja);
         var neto = PesoBrutoEnVivo - TaraKg;
         PesoNeto = neto < 0 ? 0 : neto;

@@ -473,8 +473,8 @@ public sealed class SalidasViewModel : ViewModelBase
 
         TiposSalida = new ObservableCollection<TipoSalidaOption>
             {
-                new((byte)1, "Rezaga 1"),
-                new((byte)2, "Rezaga 2")
+                new(1, "Rezaga 1"),
+                new(2, "Rezaga 2")
             };
 
         // LoteCargado is still false here, so loading totals returns at once and the pallet stays
