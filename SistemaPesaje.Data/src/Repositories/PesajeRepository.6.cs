@@ -1,7 +1,6 @@
 using System.Data;
 using System.Data.Common;
 using Dapper;
-using Microsoft.Data.SqlClient;
 using SistemaPesaje.Application.Interfaces;
 using SistemaPesaje.Application.Reports.Dtos;
 
@@ -15,7 +14,7 @@ public sealed partial class PesajeRepository : IPesajeRepository
     /// </summary>
     public async Task<PesajeTicketDto?> GetTicketByLoteAsync(string folioLote, CancellationToken ct = default)
     {
-        using var cn = (SqlConnection)_factory.Create();
+        using var cn = _factory.Create();
         await cn.OpenAsync(ct);
 
         const string sql = "dbo.sp_Ticket_ObtenerPorLote";

@@ -230,13 +230,11 @@ FROM
 WHERE COALESCE(NULLIF(LTRIM(RTRIM(NombreCliente)), ''), '') <> ''
 ORDER BY NombreCliente, ClaveCliente;";
 
-        var clientes = (await cn.QueryAsync<ClienteFiltroDto>(sql, new
+        return (await cn.QueryAsync<ClienteFiltroDto>(sql, new
         {
             DestinoDeshidratacion,
             DestinoMerma
         })).ToList();
-
-        return clientes;
     }
 
     public async Task<IReadOnlyList<int>> ObtenerAniosConDatosAsync()
