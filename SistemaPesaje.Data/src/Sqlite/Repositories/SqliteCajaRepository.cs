@@ -119,9 +119,9 @@ LIMIT @Top;";
             // The LIKE pattern uses the trimmed prefix, but the returned folio uses it untrimmed;
             // a null prefix reads "CE" yet returns only the digits. The suffix starts right after
             // the prefix, at the position of the pattern's '%'.
-            var total = await cn.ExecuteScalarAsync<int>("SELECT COALESCE(MAX(CAST(SUBSTR(FolioLote, LENGTH(@Pattern)) AS INTEGER)), 0) FROM CajaMovimientos WHERE FolioLote LIKE @Pattern;", new { Pattern = $"{(prefijo ?? "CE").Trim()}%" });
+            var maximo = await cn.ExecuteScalarAsync<int>("SELECT COALESCE(MAX(CAST(SUBSTR(FolioLote, LENGTH(@Pattern)) AS INTEGER)), 0) FROM CajaMovimientos WHERE FolioLote LIKE @Pattern;", new { Pattern = $"{(prefijo ?? "CE").Trim()}%" });
             // The 00000 format pads to five digits; above 99999 it simply grows wider.
-            return $"{prefijo}{total + 1:00000}";
+            return $"{prefijo}{maximo + 1:00000}";
         }
 
         /// <summary>

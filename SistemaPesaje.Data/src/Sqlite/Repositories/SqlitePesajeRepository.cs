@@ -405,8 +405,8 @@ ORDER BY Pallet;",
 
         // Ticket totals are recomputed from the stored pallets rather than read from KgTotales;
         // Tarimas is the count of pallet rows.
-        dto.KgNetos = (decimal)detalle.Sum(x => (decimal)Convert.ToDecimal(x.PesoKg));
-        dto.TaraKgTotal = (decimal)detalle.Sum(x => (decimal)Convert.ToDecimal(x.TaraKg));
+        dto.KgNetos = detalle.Sum(x => (decimal)Convert.ToDecimal(x.PesoKg));
+        dto.TaraKgTotal = detalle.Sum(x => (decimal)Convert.ToDecimal(x.TaraKg));
         dto.CajasTotal = detalle.Sum(x => Convert.ToInt32(x.Cajas));
         dto.Tarimas = detalle.Count;
 

@@ -25,7 +25,7 @@ public sealed class SqliteSalidasRepository : ISalidasRepository
 
         // The lookup and the insert share the transaction, so a draft created here is rolled back
         // if the detail insert fails.
-        var borradorId = await ObtenerOBorrarBorradorAsync(cn, tx, folioLote, estacionId, tipoSalida, crear: true);
+        var borradorId = await ObtenerOCrearBorradorAsync(cn, tx, folioLote, estacionId, tipoSalida, crear: true);
 
         // Deleting the same pallet first makes a save act as an upsert: weighing pallet P3 again
         // replaces its earlier draft row instead of adding a second one.
@@ -68,7 +68,7 @@ ORDER BY Pallet;", new { BorradorId = borradorId.Value })).ToList();
         await cn.OpenAsync();
         using var tx = cn.BeginTransaction();
 
-        var borradorId = await ObtenerOBorrarBorradorAsync(cn, tx, folioLote, estacionId, tipoSalida, crear: false);
+        var borradorId = await ObtenerOCrearBorradorAsync(cn, tx, folioLote, estacionId, tipoSalida, crear: false);
         // Zero means no draft exists; the commit then completes an empty transaction.
         if (borradorId > 0) {
             // Detail rows are deleted before their header so no detail row is left pointing at a
@@ -106,7 +106,7 @@ WHERE Pallet = @Pallet
         // untouched and rolls back nothing written.
         await SqliteDemoLimits.EnsureCanInsertAsync(cn, "SalidasDetalle", tx);
 
-        var borradorId = await ObtenerOBorrarBorradorAsync(cn, tx, folioLote, estacionId, tipoSalida, crear: false);
+        var borradorId = await ObtenerOCrearBorradorAsync(cn, tx, folioLote, estacionId, tipoSalida, crear: false);
         if (borradorId <= 0) {
             throw new InvalidOperationException("No hay borrador de salida para guardar.");
         }
@@ -251,7 +251,7 @@ ORDER BY Fecha DESC, BorradorId DESC;",
     /// Returns the newest matching draft id, or 0 when none exists and crear is false; with crear
     /// true it inserts a header and returns the new id.
     /// </summary>
-    private static async Task<int> ObtenerOBorrarBorradorAsync(SqliteConnection cn, SqliteTransaction tx, string folioLote, int estacionId, byte tipoSalida, bool crear)
+    private static async Task<int> ObtenerOCrearBorradorAsync(SqliteConnection cn, SqliteTransaction tx, string folioLote, int estacionId, byte tipoSalida, bool crear)
     {
         var folio = (folioLote ?? "").Trim();
 
