@@ -15,7 +15,7 @@ public static class RawPrinterHelper
     private static extern bool ClosePrinter(IntPtr hPrinter);
 
     [DllImport("winspool.Drv", EntryPoint = "StartDocPrinterW", SetLastError = true, CharSet = CharSet.Unicode)]
-    private static extern bool StartDocPrinter(IntPtr hPrinter, int level, [In] DOCINFOA di);
+    private static extern bool StartDocPrinter(IntPtr hPrinter, int level, [In] DOCINFOW di);
 
     [DllImport("winspool.Drv", EntryPoint = "EndDocPrinter", SetLastError = true)]
     private static extern bool EndDocPrinter(IntPtr hPrinter);
@@ -47,7 +47,7 @@ public static class RawPrinterHelper
         // reverse order even if a later step throws.
         try
         {
-            var di = new DOCINFOA
+            var di = new DOCINFOW
             {
                 pDocName = string.IsNullOrWhiteSpace(documentName) ? "RAW Document" : documentName,
                 pDataType = "RAW"
@@ -89,11 +89,10 @@ public static class RawPrinterHelper
     }
 
     /// <summary>
-    /// Field order and the Unicode layout must match DOC_INFO_1W, since the W entry point is used
-    /// despite the struct name.
+    /// Field order and the Unicode layout must match DOC_INFO_1W, since the W entry point is used.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private class DOCINFOA
+    private class DOCINFOW
     {
         [MarshalAs(UnmanagedType.LPWStr)] public string? pDocName = "RAW Document";
         /// <summary>
