@@ -88,7 +88,7 @@ namespace SistemaPesaje.UI.Views
                 float y = e.MarginBounds.Top;
                 float line = font.GetHeight(g) + 2;
 
-                void cl(string text)
+                void WriteLine(string text)
                 {
                     g.DrawString(text ?? string.Empty, font, System.Drawing.Brushes.Black, x, y);
                     y += line;
@@ -113,47 +113,47 @@ namespace SistemaPesaje.UI.Views
                 // Receipts printed under a trial licence are marked on the paper itself.
                 if (App.LicenseStatus.IsTrial)
                 {
-                    cl("VERSION DE PRUEBA");
+                    WriteLine("VERSION DE PRUEBA");
                 }
 
-                cl("----------------------------------------");
-                cl($"FOLIO    : {ticket.Folio}");
-                cl($"ESTACION : {ticket.Estacion}");
-                cl($"FECHA    : {ticket.Fecha:dd/MM/yyyy HH:mm}");
+                WriteLine("----------------------------------------");
+                WriteLine($"FOLIO    : {ticket.Folio}");
+                WriteLine($"ESTACION : {ticket.Estacion}");
+                WriteLine($"FECHA    : {ticket.Fecha:dd/MM/yyyy HH:mm}");
 
                 if (retorno)
                 {
-                    cl($"CLIENTE  : {RecortarTicket(ticket.ClienteNombre, 28)}");
+                    WriteLine($"CLIENTE  : {RecortarTicket(ticket.ClienteNombre, 28)}");
                 }
                 else
                 {
-                    cl($"PROV     : {ticket.CodigoProveedor}");
-                    cl($"{RecortarTicket(ticket.ProveedorNombre, 40)}");
+                    WriteLine($"PROV     : {ticket.CodigoProveedor}");
+                    WriteLine($"{RecortarTicket(ticket.ProveedorNombre, 40)}");
                 }
 
-                cl("----------------------------------------");
-                cl($"CAJA     : {RecortarTicket(ticket.CajaNombre, 28)}");
-                cl($"TIPO     : {ticket.CategoriaCaja}");
-                cl(retorno
+                WriteLine("----------------------------------------");
+                WriteLine($"CAJA     : {RecortarTicket(ticket.CajaNombre, 28)}");
+                WriteLine($"TIPO     : {ticket.CategoriaCaja}");
+                WriteLine(retorno
                     ? $"RECUPERADAS: {ticket.CajasEntregadas:N0}"
                     : $"ENTREGADAS: {ticket.CajasEntregadas:N0}");
 
                 if (!retorno)
                 {
-                    cl($"INV. CAJA CON PROV: {ticket.InventarioConProveedor:N0}");
+                    WriteLine($"INV. CAJA CON PROV: {ticket.InventarioConProveedor:N0}");
                 }
 
                 if (!string.IsNullOrWhiteSpace(ticket.Observaciones))
                 {
-                    cl("----------------------------------------");
-                    cl("OBS:");
-                    cl(RecortarTicket(ticket.Observaciones, 40));
+                    WriteLine("----------------------------------------");
+                    WriteLine("OBS:");
+                    WriteLine(RecortarTicket(ticket.Observaciones, 40));
                 }
 
-                cl("----------------------------------------");
-                cl("FIRMA: ________________________________");
-                cl(".                                       ");
-                cl(".                                       ");
+                WriteLine("----------------------------------------");
+                WriteLine("FIRMA: ________________________________");
+                WriteLine(".                                       ");
+                WriteLine(".                                       ");
 
                 // The whole ticket fits on one page, so printing always stops after the first
                 // page.
