@@ -47,7 +47,7 @@ namespace SistemaPesaje.UI
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "SistemaPesaje", "logs", $"error_{DateTime.Now:yyyyMMdd}.log");
 
-        #region Captura detallada de errores (sin cambiar flujo)
+        #region Captura detallada de errores
 
         private static void Log(string message)
         {

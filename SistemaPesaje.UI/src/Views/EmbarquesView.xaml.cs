@@ -382,7 +382,7 @@ namespace SistemaPesaje.UI.Views
         {
             // A selected list item takes priority. Typed text is the fallback, and null means no
             // port was chosen.
-            if (BasculaPuertoComboBox?.SelectedItem as string is { } selected &&
+            if (BasculaPuertoComboBox?.SelectedItem is string selected &&
                 !string.IsNullOrWhiteSpace(selected))
             {
                 return selected.Trim();

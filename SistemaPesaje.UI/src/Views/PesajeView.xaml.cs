@@ -233,7 +233,7 @@ public partial class PesajeView : System.Windows.Controls.UserControl
     {
        var printerName = App.Settings.Impresora?.Nombre;
         // A copy count of zero or less from settings still prints one ticket.
-        copias = Math.Max(1, copias); // aquí sí, una sola vez
+        copias = Math.Max(1, copias);
 
         var doc = new System.Drawing.Printing.PrintDocument();
 
