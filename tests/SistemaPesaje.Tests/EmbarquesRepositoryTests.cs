@@ -9,7 +9,7 @@ using Xunit;
 namespace SistemaPesaje.Tests;
 
 /// <summary>
-/// Issue 5: shipments of reject fruit through EmbarquesService over SqliteEmbarquesRepository, as
+/// Shipments of reject fruit through EmbarquesService over SqliteEmbarquesRepository, as
 /// the shipments view joins them, on a fresh SQLite demo database.
 /// </summary>
 public class EmbarquesRepositoryTests

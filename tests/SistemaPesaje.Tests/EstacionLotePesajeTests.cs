@@ -7,7 +7,7 @@ using Xunit;
 namespace SistemaPesaje.Tests;
 
 /// <summary>
-/// Issue 4: station start-up, lot summary and the final weighing save, over the SQLite demo
+/// Station start-up, lot summary and the final weighing save, over the SQLite demo
 /// repositories on a fresh demo database.
 /// </summary>
 public class EstacionLotePesajeTests

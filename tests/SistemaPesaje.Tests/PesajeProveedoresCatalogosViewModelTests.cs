@@ -17,7 +17,7 @@ using Xunit;
 namespace SistemaPesaje.Tests;
 
 /// <summary>
-/// Issue 6: incoming weighing, suppliers and catalogs through their view models, built as the
+/// Incoming weighing, suppliers and catalogs through their view models, built as the
 /// views build them, over the SQLite demo repositories on a fresh demo database.
 /// </summary>
 public class PesajeProveedoresCatalogosViewModelTests
@@ -119,7 +119,7 @@ public class PesajeProveedoresCatalogosViewModelTests
     }
 
     /// <summary>
-    /// Issue 20: a lot number typed by hand and changed after the first pallet leaves no draft of
+    /// A lot number typed by hand and changed after the first pallet leaves no draft of
     /// the first number behind, so its pallets cannot be recovered and saved a second time.
     /// </summary>
     [Fact]
@@ -140,7 +140,7 @@ public class PesajeProveedoresCatalogosViewModelTests
     }
 
     /// <summary>
-    /// Issue 20: a draft write that fails (here its table is gone) is reported through Notificar.
+    /// A draft write that fails (here its table is gone) is reported through Notificar.
     /// </summary>
     [Fact]
     public async Task PesajeEntrada_FallaElBorrador_SeAvisa()
@@ -157,7 +157,7 @@ public class PesajeProveedoresCatalogosViewModelTests
     }
 
     /// <summary>
-    /// Issue 20: left running, the simulated scale settles and raises StableWeight (in about 5 s).
+    /// Left running, the simulated scale settles and raises StableWeight (in about 5 s).
     /// </summary>
     [Fact]
     public async Task BasculaSimulada_LlegaAPesoEstable()
@@ -263,7 +263,7 @@ public class PesajeProveedoresCatalogosViewModelTests
     }
 
     /// <summary>
-    /// Issue 20: in a comma-decimal culture "1,5" is 1.5 kg, and "1.75" stays 1.75 kg.
+    /// In a comma-decimal culture "1,5" is 1.5 kg, and "1.75" stays 1.75 kg.
     /// </summary>
     [Fact]
     public async Task Catalogos_PesoConComaDecimal_SeLeeEnLaCulturaDelOperador()

@@ -12,7 +12,7 @@ using static SistemaPesaje.Tests.PesajeProveedoresCatalogosViewModelTests;
 namespace SistemaPesaje.Tests;
 
 /// <summary>
-/// Issue 9: reports, supplier file and dashboard through their view models over the SQLite demo
+/// Reports, supplier file and dashboard through their view models over the SQLite demo
 /// reports repository, on lots, rejects, a box delivery and a shipment saved through the
 /// program's repositories.
 /// </summary>
@@ -106,7 +106,7 @@ public class ReportesTests
     }
 
     /// <summary>
-    /// Issue 20: each summary-based export writes the totals of its own query (2 lots received, 1
+    /// Each summary-based export writes the totals of its own query (2 lots received, 1
     /// lot with rejects), not those of whichever query ran last.
     /// </summary>
     [Fact]

@@ -14,7 +14,7 @@ using static SistemaPesaje.Tests.PesajeProveedoresCatalogosViewModelTests;
 namespace SistemaPesaje.Tests;
 
 /// <summary>
-/// Issue 8: rejects, shipments and box deliveries through their view models, built as the views
+/// Rejects, shipments and box deliveries through their view models, built as the views
 /// build them, over the SQLite demo repositories on a fresh demo database.
 /// </summary>
 public class SalidasEmbarquesCajasTests
@@ -106,7 +106,7 @@ public class SalidasEmbarquesCajasTests
     }
 
     /// <summary>
-    /// Issue 20: a folio edited after its lot was loaded unloads the lot until it is searched, so
+    /// A folio edited after its lot was loaded unloads the lot until it is searched, so
     /// no pallet goes to an unchecked folio with the old lot's totals.
     /// </summary>
     [Fact]
@@ -123,7 +123,7 @@ public class SalidasEmbarquesCajasTests
     }
 
     /// <summary>
-    /// Issue 20: a pallet whose draft cannot be stored (here its table is gone) is reported and
+    /// A pallet whose draft cannot be stored (here its table is gone) is reported and
     /// not kept in the capture, where the final save would leave it out.
     /// </summary>
     [Fact]
@@ -207,7 +207,7 @@ public class SalidasEmbarquesCajasTests
     }
 
     /// <summary>
-    /// Issue 20: in a comma-decimal culture a manual gross weight typed with a point is not read as
+    /// In a comma-decimal culture a manual gross weight typed with a point is not read as
     /// grouping; a comma and the screen's own grouped text still read as before.
     /// </summary>
     [Fact]
@@ -262,7 +262,7 @@ public class SalidasEmbarquesCajasTests
     }
 
     /// <summary>
-    /// Issue 20: a catalog reload that fails (here the clients table is gone) is reported through
+    /// A catalog reload that fails (here the clients table is gone) is reported through
     /// Notificar, as the constructor's first load is.
     /// </summary>
     [Fact]
